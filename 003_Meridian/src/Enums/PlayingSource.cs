@@ -1,0 +1,14 @@
+namespace Meridian.Enums
+{
+    public enum PlayingSource
+    {
+        MyAudio,
+        Search,
+        NowPlaying,
+        Friend,
+        Group,
+        Top,
+        Radio,
+        Recommends
+    }
+}

@@ -1,0 +1,10 @@
+namespace Meridian.Enums
+{
+    public enum Privacy
+    {
+        Allow,
+        Anonymous,
+        FriendsOnly,
+        Deny
+    }
+}

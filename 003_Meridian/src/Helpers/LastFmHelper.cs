@@ -1,0 +1,14 @@
+namespace Meridian.Helpers;
+
+/// <summary>
+/// Keeps the Last.fm API key and secret private to this class.
+/// </summary>
+public class LastFmHelper
+{
+    private const string ApiKey = "YOUR_LASTFM_API_KEY";
+    private const string ApiSecret = "YOUR_LASTFM_API_SECRET";
+
+    public LastFmHelper()
+    {
+    }
+}

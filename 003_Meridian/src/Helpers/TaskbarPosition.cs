@@ -1,0 +1,11 @@
+namespace Meridian.Helpers
+{
+    public enum TaskbarPosition
+    {
+        Unknown = -1,
+        Left,
+        Top,
+        Right,
+        Bottom,
+    }
+}

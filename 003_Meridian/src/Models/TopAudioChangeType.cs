@@ -1,0 +1,10 @@
+namespace Meridian.Models
+{
+    public enum TopAudioChangeType
+    {
+        NoChange,
+        New,
+        Up,
+        Down
+    }
+}
