@@ -1,0 +1,29 @@
+// Stand-in for System.Windows.Interactivity (not served by NuGet): the Behavior<T> base class that
+// IgnoreMouseWheelBehavior derives from, attached to and detached from one element.
+namespace System.Windows.Interactivity
+{
+    public abstract class Behavior<T> : DependencyObject where T : DependencyObject
+    {
+        protected T AssociatedObject { get; private set; }
+
+        public void Attach(DependencyObject dependencyObject)
+        {
+            AssociatedObject = (T)dependencyObject;
+            OnAttached();
+        }
+
+        public void Detach()
+        {
+            OnDetaching();
+            AssociatedObject = null;
+        }
+
+        protected virtual void OnAttached()
+        {
+        }
+
+        protected virtual void OnDetaching()
+        {
+        }
+    }
+}
