@@ -278,9 +278,8 @@ namespace VkApi
 				}
 
 				// Source ids are matched as strings. User entries match a profile uid directly.
-				// Group entries match gids against "-" + source_id, so each Gid must already carry
-				// the minus sign for the comparison to hit. If no match is found, Sender stays
-				// unset.
+				// Group entries carry a negative source_id, which matches "-" + gid. If no match
+				// is found, Sender stays unset.
 				if (!entry.IsGroupEntry)
 				{
 					foreach (VkProfile profile in profiles)
@@ -296,7 +295,7 @@ namespace VkApi
 				{
 					foreach (VkGroup group in groups)
 					{
-						if (group.Gid == ("-" + entry.SourceId))
+						if (("-" + group.Gid) == entry.SourceId)
 						{
 							entry.Sender = group;
 							break;
@@ -493,7 +492,7 @@ namespace VkApi
 		/// <param name="fields">Перечень полей, "photo" как пример</param>
 		/// <param name="nameCase"></param>
 		/// <returns>список VkProfile</returns>
-		public List<VkProfile> GetProfiles(List<string> userIds, string fields, string nameCase)
+		public List<VkProfile> GetProfiles(List<string> userIds, string fields, string nameCase = null)
 		{
 			var parameters = new Dictionary<string, string>();
 			StringBuilder sb = new StringBuilder();
@@ -1623,9 +1622,8 @@ namespace VkApi
 			foreach (var a in objects)
 			{
 				var profile = new VkProfile();
-				profile.Uid = a["uid"].ToString();
-			    // Without fields the response holds bare ids, so nothing is added and the result
-			    // is always empty.
+			    // Without fields the response holds bare ids, so the profiles carry only Uid.
+				profile.Uid = a.HasValues ? a["uid"].ToString() : a.ToString();
 			    if (!string.IsNullOrEmpty(fields))
 				{
 					profile.FirstName = WebUtility.HtmlDecode(a["first_name"].ToString());
@@ -1636,9 +1634,8 @@ namespace VkApi
 
 					if (a["online"] != null)
 						profile.IsOnline = a["online"].ToString() == "1";
-
-				    profiles.Add(profile);
 				}
+			    profiles.Add(profile);
 			}
 			return profiles;
 		}

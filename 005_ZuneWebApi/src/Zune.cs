@@ -64,8 +64,6 @@ namespace ZuneWebApi
             }
             catch (Exception)
             {
-                // Callers pass this result straight to XDocument.Parse, so a failed request
-                // surfaces there as an exception rather than as a null return.
                 return null;
             }
             
@@ -85,6 +83,7 @@ namespace ZuneWebApi
             // The "?" method puts the parameters right after the base, giving a search query with
             // no path.
             string content = Invoke("?", parameters);
+            if (string.IsNullOrEmpty(content)) return null;
             XDocument xdoc = XDocument.Parse(content);
             if (xdoc.Root == null)
             {
@@ -120,6 +119,7 @@ namespace ZuneWebApi
         public ZuneArtist GetArtistInfo(string id)
         { 
             string content = Invoke("music/artist/" + id, null);
+            if (string.IsNullOrEmpty(content)) return null;
 
             XDocument xdoc = XDocument.Parse(content);
             if (xdoc.Root == null)
