@@ -100,6 +100,8 @@ namespace Meridian
 
             var mainView = new MainView();
             MainWindow = mainView;
+            // The bio column follows ShowBio from the start, not only once the setting is changed.
+            ViewModel.RaisePropertyChanged("ShowBio");
             UpdateTrayIcon();
             mainView.Show();
         }

@@ -64,6 +64,8 @@ namespace ZuneWebApi
             }
             catch (Exception)
             {
+                // Callers pass this result straight to XDocument.Parse, so a failed request
+                // surfaces there as an exception rather than as a null return.
                 return null;
             }
             
@@ -83,7 +85,6 @@ namespace ZuneWebApi
             // The "?" method puts the parameters right after the base, giving a search query with
             // no path.
             string content = Invoke("?", parameters);
-            if (string.IsNullOrEmpty(content)) return null;
             XDocument xdoc = XDocument.Parse(content);
             if (xdoc.Root == null)
             {
@@ -119,7 +120,6 @@ namespace ZuneWebApi
         public ZuneArtist GetArtistInfo(string id)
         { 
             string content = Invoke("music/artist/" + id, null);
-            if (string.IsNullOrEmpty(content)) return null;
 
             XDocument xdoc = XDocument.Parse(content);
             if (xdoc.Root == null)

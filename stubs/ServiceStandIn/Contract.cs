@@ -57,12 +57,6 @@ namespace ServiceStandIn
             foreach (var pair in Form) all[pair.Key] = pair.Value;
             return all;
         }
-
-        /// <summary>"scheme://host", for addresses the stand-in hands out.</summary>
-        public string BaseUrl
-        {
-            get { return Scheme + "://" + Host; }
-        }
     }
 
     public sealed class StandInResponse
@@ -83,11 +77,6 @@ namespace ServiceStandIn
         public static StandInResponse Json(JToken json)
         {
             return Text(json.ToString(Newtonsoft.Json.Formatting.None), "application/json; charset=utf-8");
-        }
-
-        public static StandInResponse Xml(string xml)
-        {
-            return Text(xml, "text/xml; charset=utf-8");
         }
 
         public static StandInResponse Bytes(byte[] body, string contentType)

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Newtonsoft.Json.Linq;
+using static ServiceStandIn.StandInMedia;
 
 namespace ServiceStandIn
 {
@@ -32,7 +33,7 @@ namespace ServiceStandIn
                 var results = StandInMedia.Int(request.Param("results"), 15);
                 if (results < 0 || results > 100) return Fail(5, "results must be between 0 and 100");
                 var artists = StandInMedia.Artists(data);
-                var name = request.Param("name") ?? request.Param("q");
+                var name = request.Param("name");
                 switch (method)
                 {
                     case "artist/search":
@@ -43,7 +44,7 @@ namespace ServiceStandIn
                             ? ((string)a["name"]).IndexOf(name.Trim(), StringComparison.OrdinalIgnoreCase) >= 0
                             : ((string)a["name"]).Split(' ').Any(w => w.StartsWith(name.Trim(), StringComparison.OrdinalIgnoreCase))).ToList();
                         var reply = Status(0, "Success");
-                        reply["artists"] = new JArray(found.Skip(StandInMedia.Int(request.Param("start"), 0)).Take(results)
+                        reply["artists"] = new JArray(found.Take(results)
                             .Select(a => new JObject { ["name"] = a["name"], ["id"] = a["echoId"] }));
                         reply["total"] = found.Count;
                         return Json(reply);
@@ -67,7 +68,7 @@ namespace ServiceStandIn
             var seeds = new List<JObject>();
             foreach (var id in Values(request, type == "song-radio" ? "song_id" : "artist_id"))
             {
-                var artist = artists.FirstOrDefault(a => (string)a["echoId"] == id || Songs(a).Any(s => SongId(a, s) == id));
+                var artist = artists.FirstOrDefault(a => (string)a["echoId"] == id || Tracks(a).Any(s => SongId(a, s) == id));
                 if (artist == null) return Fail(5, "The Identifier specified does not exist: " + id);
                 if (!seeds.Contains(artist)) seeds.Add(artist);
             }
@@ -84,7 +85,7 @@ namespace ServiceStandIn
                 .OrderByDescending(a => (double)a["familiarity"]);
 
             // one song of each artist in turn, each artist's most played first, up to the count
-            var lists = seeds.Concat(others).Select(a => Songs(a).OrderByDescending(s => (int)s["plays"]).Select(s => new JObject
+            var lists = seeds.Concat(others).Select(a => Tracks(a).OrderByDescending(s => (int)s["plays"]).Select(s => new JObject
                 { ["artist_id"] = a["echoId"], ["id"] = SongId(a, s), ["artist_name"] = a["name"], ["title"] = s["title"] }).ToList()).ToList();
             var songs = new JArray();
             for (var i = 0; songs.Count < results && lists.Any(l => l.Count > i); i++)
@@ -94,11 +95,6 @@ namespace ServiceStandIn
             var reply = Status(0, "Success");
             reply["songs"] = songs;
             return Json(reply);
-        }
-
-        private static IEnumerable<JToken> Songs(JToken artist)
-        {
-            return artist["albums"].SelectMany(b => b["tracks"]);
         }
 
         /// <summary>An artist's moods, tags and the words of its tags.</summary>

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Xml.Linq;
 using Newtonsoft.Json.Linq;
+using static ServiceStandIn.StandInMedia;
 
 namespace ServiceStandIn
 {
@@ -139,7 +140,7 @@ namespace ServiceStandIn
             ((JObject)State["tokens"]).Remove(token);
             var sk = Guid.NewGuid().ToString("N");
             State["sessions"][sk] = new JObject { ["key"] = key, ["user"] = entry["user"] };
-            return Ok(X("session", X("name", entry["user"]), X("key", sk), X("subscriber", 0)));
+            return Ok(X("session", X("name", entry["user"]), X("key", sk)));
         }
 
         /// <summary>The approval page: a known token of that key is authorised for the data's user.</summary>
@@ -167,7 +168,7 @@ namespace ServiceStandIn
         /// <summary>Null when api_sig is md5(the other parameters ordered by name, each name then value, then the secret).</summary>
         private static StandInResponse Signed(Dictionary<string, string> p, string secret)
         {
-            var text = string.Concat(p.Where(x => x.Key != "api_sig" && x.Key != "format" && x.Key != "callback")
+            var text = string.Concat(p.Where(x => x.Key != "api_sig")
                 .OrderBy(x => x.Key, StringComparer.Ordinal).Select(x => x.Key + x.Value)) + secret;
             return string.Equals(Get(p, "api_sig"), StandInMedia.Md5(text), StringComparison.OrdinalIgnoreCase) ? null
                 : Error(13, "Invalid method signature supplied");
@@ -232,11 +233,6 @@ namespace ServiceStandIn
             return (int)item["plays"] + State["scrobbles"].Count(s => StandInMedia.Same((string)s["track"], (string)item["title"]) && StandInMedia.Same((string)s["artist"], (string)Parent(item)["name"]));
         }
 
-        private static IEnumerable<JToken> Tracks(JToken artist)
-        {
-            return artist["albums"].SelectMany(b => b["tracks"]);
-        }
-
         /// <summary>The artist holding an album or track (level 1), the album holding a track (level 2).</summary>
         private static JToken Parent(JToken item, int level = 1)
         {
@@ -260,17 +256,10 @@ namespace ServiceStandIn
             return item["tracks"] != null ? StandInMedia.Slug(Parent(item)["name"] + " " + item["title"]) : StandInMedia.Slug((string)item["name"]);
         }
 
-        /// <summary>limit and page (1-based) of a list.</summary>
+        /// <summary>The first limit items of a list.</summary>
         private static IEnumerable<T> Page<T>(IEnumerable<T> items, Dictionary<string, string> p, int defaultLimit)
         {
-            var limit = StandInMedia.Int(Get(p, "limit"), defaultLimit);
-            return items.Skip((Math.Max(1, StandInMedia.Int(Get(p, "page"), 1)) - 1) * limit).Take(limit);
-        }
-
-        private static string Get(Dictionary<string, string> p, string name)
-        {
-            string value;
-            return p.TryGetValue(name, out value) && value.Length > 0 ? value : null;
+            return items.Take(StandInMedia.Int(Get(p, "limit"), defaultLimit));
         }
 
         private static StandInResponse Ok(XElement content)

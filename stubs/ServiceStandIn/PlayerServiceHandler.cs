@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Newtonsoft.Json.Linq;
+using static ServiceStandIn.StandInMedia;
 
 namespace ServiceStandIn
 {
@@ -120,12 +121,6 @@ namespace ServiceStandIn
             station = stations.FirstOrDefault(s => path == "/logo/" + s["id"] + ".png" || path == "/radio/" + s["id"] + ".wav");
             if (station == null) return StandInResponse.NotFound();
             return path.EndsWith(".png") ? StandInResponse.Bytes(StandInMedia.BlankPng(100, 100), "image/png") : StandInResponse.Bytes(StandInMedia.SilentWav(2), "audio/wav");
-        }
-
-        private static string Get(Dictionary<string, string> p, string name)
-        {
-            string value;
-            return p.TryGetValue(name, out value) && value.Length > 0 ? value : null;
         }
 
         private static StandInResponse Result(int result, string name = null, JToken value = null)

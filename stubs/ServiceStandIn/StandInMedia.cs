@@ -1,6 +1,7 @@
 // Stand-in for the web services (Last.fm, Echonest, Zune, the player service): what their
 // handlers share - the blank images and silent sound they serve, MD5 and lookups in the data.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -62,6 +63,13 @@ namespace ServiceStandIn
             return int.TryParse(text, out value) ? value : defaultValue;
         }
 
+        /// <summary>A parameter that is there and not empty, else null.</summary>
+        public static string Get(Dictionary<string, string> p, string name)
+        {
+            string value;
+            return p.TryGetValue(name, out value) && value.Length > 0 ? value : null;
+        }
+
         /// <summary>"Aurora Fields" -> "aurora-fields": the names of images handed out.</summary>
         public static string Slug(string name)
         {
@@ -72,6 +80,12 @@ namespace ServiceStandIn
         public static JObject[] Artists(StandInData data)
         {
             return data.Root["music"]["artists"].Cast<JObject>().ToArray();
+        }
+
+        /// <summary>The tracks of every album of an artist of the "music" section.</summary>
+        public static IEnumerable<JToken> Tracks(JToken artist)
+        {
+            return artist["albums"].SelectMany(b => b["tracks"]);
         }
 
         public static bool Same(string a, string b)

@@ -542,9 +542,7 @@ namespace ServiceStandIn
                 switch (field.Trim())
                 {
                     case "photo": profile["photo"] = PhotoUrl(who, 50); break;
-                    case "photo_medium":
-                    case "photo_medium_rec": profile[field.Trim()] = PhotoUrl(who, 100); break;
-                    case "photo_big": profile["photo_big"] = PhotoUrl(who, 200); break;
+                    case "photo_medium_rec": profile["photo_medium_rec"] = PhotoUrl(who, 100); break;
                     case "sex":
                     case "online":
                     case "screen_name": profile[field.Trim()] = user[field.Trim()]; break;
@@ -558,7 +556,7 @@ namespace ServiceStandIn
             var who = "g" + group["gid"];
             return new JObject
             {
-                { "gid", group["gid"] }, { "name", group["name"] }, { "screen_name", group["screen_name"] }, { "is_closed", 0 }, { "type", group["type"] },
+                { "gid", group["gid"] }, { "name", group["name"] }, { "screen_name", group["screen_name"] }, { "type", group["type"] },
                 { "photo", PhotoUrl(who, 50) }, { "photo_medium", PhotoUrl(who, 100) }, { "photo_big", PhotoUrl(who, 200) }
             };
         }

@@ -1,6 +1,5 @@
 using System.Linq;
 using EchonestApi;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Meridian.Tests
@@ -20,7 +19,7 @@ namespace Meridian.Tests
 
         private string EchoId(string name)
         {
-            return (string)fixture.Data.Root["music"]["artists"].First(a => (string)a["name"] == name)["echoId"];
+            return (string)fixture.MusicArtist(name)["echoId"];
         }
 
         [Fact]
@@ -32,31 +31,22 @@ namespace Meridian.Tests
             Assert.Equal(("Blue Harbor", EchoId("Blue Harbor")), (artist.Name, artist.Id));
             Assert.Equal(new[] { "Delta Rose" }, echonest.ArtistSuggest("del", 10));
 
-            // Artist radio: the seed and its closest similar artist (Cinder Vale, 0.91) in turn, most played first.
-            var basic = echonest.PlaylistBasic(EchoPlaylistType.ArtistRadio, null, "Aurora Fields", null, null, 4);
-            Assert.Equal(new[] { ("Aurora Fields", "Northern Lights"), ("Cinder Vale", "Embers"), ("Aurora Fields", "Glass Mountains"), ("Cinder Vale", "Smoke Signals") },
+            // Artist radio of ";"-separated names, each found by a search (no match is dropped): the seeds in
+            // the order given, then their closest similar artists (Aurora Fields 0.9, Blue Harbor 0.83), a song each in turn.
+            var basic = echonest.PlaylistBasic(EchoPlaylistType.ArtistRadio, null, "Delta Rose;No Such Band;;Cinder Vale", null, null, 5);
+            Assert.Equal(new[] { ("Delta Rose", "Wild Roses"), ("Cinder Vale", "Embers"), ("Aurora Fields", "Northern Lights"), ("Blue Harbor", "Harbor Lights"), ("Delta Rose", "River Song") },
                 basic.Select(s => (s.ArtistName, s.Title)));
             Assert.Equal(EchoId("Cinder Vale"), basic[1].ArtistId);
 
             // By mood: the "happy" artists, the more familiar (Delta Rose) first.
             var byMood = echonest.PlaylistStatic(EchoPlaylistType.ArtistDescription, null, null, null, "happy", null, null, 0, 0, 0, 20);
             Assert.Equal(new[] { "Wild Roses", "Harbor Lights", "River Song", "Low Tide", "Midnight Ferry", "Lighthouse" }, byMood.Select(s => s.Title));
+            var byDescription = echonest.PlaylistStatic(EchoPlaylistType.ArtistDescription, null, null, null, null, "post-rock", null, 0, 0, 0, 2);
+            Assert.Equal(new[] { "Embers", "Smoke Signals" }, byDescription.Select(s => s.Title));
             // By style with a minimum familiarity: of the "indie" artists only Delta Rose (0.63) is familiar enough.
             var byStyle = echonest.PlaylistStatic(EchoPlaylistType.ArtistDescription, null, null, null, null, null, "indie", 0.5, 0.5, 0.6, 2);
             Assert.Equal(new[] { "Wild Roses", "River Song" }, byStyle.Select(s => s.Title));
             Assert.All(byStyle, s => Assert.Equal("Delta Rose", s.ArtistName));
-        }
-
-        [Fact]
-        public void PlaylistsResolveEachSemicolonSeparatedArtistBySearch()
-        {
-            var echonest = new Echonest("YOUR_ECHONEST_API_KEY");
-
-            // Both seeds open the playlist in the order given; the name with no match is dropped.
-            var songs = echonest.PlaylistBasic(EchoPlaylistType.ArtistRadio, null, "Delta Rose;No Such Band;;Cinder Vale", null, null, 4);
-            Assert.Equal(new[] { EchoId("Delta Rose"), EchoId("Cinder Vale") }, songs.Take(2).Select(s => s.ArtistId));
-            var radio = echonest.PlaylistStatic(EchoPlaylistType.ArtistRadio, null, "Cinder Vale;Blue Harbor", null, null, null, null, 0, 0.9, 0, 2);
-            Assert.Equal(new[] { "Cinder Vale", "Blue Harbor" }, radio.Select(s => s.ArtistName));
         }
 
         [Fact]

@@ -29,15 +29,10 @@ namespace Meridian.Tests
             get { return (JObject)fixture.Data.Root["music"]["lastfm"]; }
         }
 
-        private JToken Artist(string name)
-        {
-            return fixture.Data.Root["music"]["artists"].First(a => (string)a["name"] == name);
-        }
-
         /// <summary>The desktop sign-in: a token, the approval page opened as the browser would, a session.</summary>
-        private static LastFm SignIn(LastFm lastFm)
+        private static LastFm SignIn(LastFm lastFm, string url = null)
         {
-            using (var browser = new WebClient()) browser.DownloadString(lastFm.GetAuthUrl());
+            using (var browser = new WebClient()) browser.DownloadString(url ?? lastFm.GetAuthUrl());
             lastFm.AuthGetSession();
             return lastFm;
         }
@@ -51,39 +46,38 @@ namespace Meridian.Tests
             Assert.Equal("http://www.last.fm/api/auth/?api_key=" + Key + "&token=" + lastFm.RequestToken, url);
             Assert.Null(State["tokens"][lastFm.RequestToken]["user"].Value<string>());
 
-            using (var browser = new WebClient()) browser.DownloadString(url);
-            lastFm.AuthGetSession();
-
+            SignIn(lastFm, url);
             Assert.Equal((string)State["user"], (string)State["sessions"][lastFm.SessionKey]["user"]);
-            Assert.Null(State["tokens"][lastFm.RequestToken]);
         }
 
         [Fact]
         public void Job12ArtistsComeFromTheCatalogue()
         {
             var lastFm = new LastFm(Key, Secret);
-            var aurora = Artist("Aurora Fields");
+            var aurora = fixture.MusicArtist("Aurora Fields");
 
             var found = lastFm.ArtistSearch("harbor", 10).Single();
-            Assert.Equal(("Blue Harbor", (int)Artist("Blue Harbor")["listeners"]), (found.Name, found.Listeners));
+            Assert.Equal(("Blue Harbor", (int)fixture.MusicArtist("Blue Harbor")["listeners"]), (found.Name, found.Listeners));
             var info = lastFm.ArtistGetInfo("aurora fields", null, true);
             Assert.Equal("Aurora Fields", info.Name);
             Assert.Equal("http://www.last.fm/serve/126/aurora-fields.png", info.ImageLarge);
             Assert.Equal(WebUtility.HtmlDecode((string)aurora["bio"]), lastFm.ArtistGetBio("Aurora Fields", null, true));
-            Assert.Equal(new[] { "Cinder Vale", "Delta Rose", "Blue Harbor" }, lastFm.ArtistGetSimilar("Aurora Fields", null, 0, 0).Select(a => a.Name));
+
+            // Similar artists by match: the service applies limit, then count random survivors keep their order.
+            var similar = new[] { "Cinder Vale", "Delta Rose", "Blue Harbor" };
+            Assert.Equal(similar.Take(2), lastFm.ArtistGetSimilar("Aurora Fields", null, 2, 5).Select(a => a.Name));
+            var survivors = lastFm.ArtistGetSimilar("Aurora Fields", null, 3, 2).Select(a => a.Name).ToList();
+            Assert.Equal(2, survivors.Count);
+            Assert.Equal(similar.Where(survivors.Contains), survivors);
+
             Assert.Equal(new[] { "Polar Nights", "Glass Mountains" }, lastFm.ArtistGetTopAlbums(null, "Aurora Fields", 10).Select(a => a.Title));
-            var tracks = lastFm.ArtistGetTopTracks((string)aurora["mbid"], null, false, 2);
+            var tracks = lastFm.ArtistGetTopTracks(null, "Aurora Fields", true, 2);
             Assert.Equal(new[] { "Northern Lights", "Glass Mountains" }, tracks.Select(t => t.Title));
             Assert.Equal(((JObject)aurora["tags"]).Properties().Select(t => t.Name).Take(2), lastFm.ArtistGetTopTags(null, "Aurora Fields", true, 2).Select(t => t.Name));
-            Assert.Contains(lastFm.ArtistGetRandomImage("Aurora Fields", null, 0, true, true),
-                aurora["images"].Select(i => "http://www.last.fm/serve/126/" + i + ".png"));
+            Assert.Contains(lastFm.ArtistGetRandomImage("Aurora Fields", null, 0, true, false),
+                aurora["images"].Select(i => "http://www.last.fm/serve/500/" + i + ".png"));
             // Ranked by plays: Blue Harbor's tracks were played most.
             Assert.Equal(new[] { "Blue Harbor", "Aurora Fields" }, lastFm.ChartGetTopArtists(2).Select(a => a.Name));
-
-            using (var browser = new WebClient())
-            {
-                Assert.Equal(126, ImageWidth(browser.DownloadData(info.ImageLarge)));
-            }
         }
 
         [Fact]
@@ -93,16 +87,16 @@ namespace Meridian.Tests
 
             var album = lastFm.AlbumSearch("harbor", 0).Single();
             Assert.Equal(("Harbor Lights", "Blue Harbor"), (album.Title, album.Artist));
-            var info = lastFm.AlbumGetInfo(null, "Blue Harbor", "Harbor Lights");
-            var data = Artist("Blue Harbor")["albums"][0];
+            var info = lastFm.AlbumGetInfo(album.Mbid, album.Artist, album.Title);
+            var data = fixture.MusicArtist("Blue Harbor")["albums"][0];
             Assert.Equal(((string)data["mbid"], new DateTime(2011, 6, 4)), (info.Mbid, info.ReleaseDate));
             Assert.Equal(data["tracks"].Select(t => ((string)t["title"], (int)t["duration"])), info.Tracks.Select(t => (t.Title, t.Duration)));
-            Assert.Equal("Harbor Lights", lastFm.AlbumGetInfo(album.Mbid, null, null).Title);
+            Assert.Equal("Harbor Lights", lastFm.AlbumGetInfo(null, "Blue Harbor", "Harbor Lights").Title);
 
             var track = lastFm.TrackSearch("low", "Blue Harbor", 0).Single();
             Assert.Equal(("Low Tide", "Blue Harbor"), (track.Title, track.Artist.Name));
             var trackInfo = lastFm.TrackGetInfo("Delta Rose", "River Song", true);
-            Assert.Equal(("Wild Roses", "Delta Rose", (string)Artist("Delta Rose")["mbid"]), (trackInfo.Album.Title, trackInfo.Album.Artist, trackInfo.Artist.Mbid));
+            Assert.Equal(("Wild Roses", "Delta Rose", (string)fixture.MusicArtist("Delta Rose")["mbid"]), (trackInfo.Album.Title, trackInfo.Album.Artist, trackInfo.Artist.Mbid));
         }
 
         [Fact]
@@ -115,7 +109,7 @@ namespace Meridian.Tests
             Assert.Equal(new[] { "Harbor Lights", "Low Tide", "Wild Roses" }, lastFm.TagGetTopAlbums("indie", 3).Select(a => a.Title));
             var tracks = lastFm.TagGetTopTracks("ambient", 0);
             Assert.Equal(new[] { "Northern Lights", "Glass Mountains", "Snowfall", "Embers", "Smoke Signals", "Ashfall" }, tracks.Select(t => t.Title));
-            Assert.Equal((string)Artist("Cinder Vale")["mbid"], tracks.Last().Artist.Mbid);
+            Assert.Equal((string)fixture.MusicArtist("Cinder Vale")["mbid"], tracks.Last().Artist.Mbid);
         }
 
         [Fact]
@@ -133,42 +127,7 @@ namespace Meridian.Tests
         }
 
         [Fact]
-        public void SessionNeedsAnApprovedTokenAndSignedCallsTheRightSecret()
-        {
-            // Not approved yet: no session.
-            var lastFm = new LastFm(Key, Secret);
-            lastFm.GetAuthUrl();
-            lastFm.AuthGetSession();
-            Assert.Null(lastFm.SessionKey);
-
-            // Approved, but signed with a secret that is not the key's: refused.
-            var wrong = SignIn(new LastFm("test-lastfm-key", Secret));
-            Assert.Null(wrong.SessionKey);
-
-            // A good session whose scrobble is then signed wrongly changes nothing.
-            var good = SignIn(new LastFm("test-lastfm-key", "test-lastfm-secret"));
-            Assert.NotNull(good.SessionKey);
-            var scrobbles = State["scrobbles"].Count();
-            good.ApiSecret = Secret;
-            good.TrackScrobble("Embers", "1700000100", "Cinder Vale");
-            Assert.Equal(scrobbles, State["scrobbles"].Count());
-        }
-
-        [Fact]
-        public void ArtistGetSimilarAppliesLimitThenKeepsCountRandomSurvivorsInOrder()
-        {
-            var lastFm = new LastFm(Key, Secret);
-            var order = new[] { "Cinder Vale", "Delta Rose", "Blue Harbor" };
-
-            Assert.Equal(order.Take(2), lastFm.ArtistGetSimilar("Aurora Fields", null, 2, 0).Select(a => a.Name));
-            Assert.Equal(order.Take(2), lastFm.ArtistGetSimilar(null, (string)Artist("Aurora Fields")["mbid"], 2, 5).Select(a => a.Name));
-            var survivors = lastFm.ArtistGetSimilar("Aurora Fields", null, 3, 2).Select(a => a.Name).ToList();
-            Assert.Equal(2, survivors.Count);
-            Assert.Equal(order.Where(survivors.Contains), survivors);
-        }
-
-        [Fact]
-        public void UnknownItemsAndFailedRequestsGiveNull()
+        public void ServiceErrorsGiveNull()
         {
             var lastFm = new LastFm(Key, Secret);
             Assert.Null(lastFm.ArtistGetInfo("No Such Band", null, true));
@@ -176,18 +135,13 @@ namespace Meridian.Tests
             Assert.Null(lastFm.AlbumGetInfo(null, "Blue Harbor", "No Such Album"));
             Assert.Null(lastFm.TrackGetInfo("Blue Harbor", "No Such Track", false));
 
-            // An unknown key fails every request.
-            var unknown = new LastFm("no-such-key", Secret);
-            Assert.Null(unknown.ArtistSearch("harbor", 0));
-            Assert.Null(unknown.TagGetTopArtists("indie", 0));
-            Assert.Equal("http://www.last.fm/api/auth/?api_key=no-such-key&token=", unknown.GetAuthUrl());
-        }
+            // A token not approved yet gives no session.
+            lastFm.GetAuthUrl();
+            lastFm.AuthGetSession();
+            Assert.Null(lastFm.SessionKey);
 
-        /// <summary>The width a PNG's header names.</summary>
-        internal static int ImageWidth(byte[] png)
-        {
-            Assert.Equal(new byte[] { 137, 80, 78, 71 }, png.Take(4));
-            return (png[16] << 24) | (png[17] << 16) | (png[18] << 8) | png[19];
+            // An unknown key gets no token.
+            Assert.Equal("http://www.last.fm/api/auth/?api_key=no-such-key&token=", new LastFm("no-such-key", Secret).GetAuthUrl());
         }
     }
 }

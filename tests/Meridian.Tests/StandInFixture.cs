@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
+using Newtonsoft.Json.Linq;
 using ServiceStandIn;
 using Xunit;
 
@@ -28,6 +30,12 @@ namespace Meridian.Tests
         public StandInData Data
         {
             get { return Server.Data; }
+        }
+
+        /// <summary>An artist of the data file's "music" section, by name.</summary>
+        public JToken MusicArtist(string name)
+        {
+            return Data.Root["music"]["artists"].First(a => (string)a["name"] == name);
         }
 
         public void Dispose()

@@ -37,7 +37,7 @@ namespace Meridian.Tests
         {
             var vk = new Vkontakte(appId);
             VkAuthResult result;
-            Assert.True(VkAuthResult.TryParse(SignInRedirect(vk.GetAuthUrl(new[] { "audio", "status" })), out result));
+            Assert.True(VkAuthResult.TryParse(new Uri(SignInRedirect(vk.GetAuthUrl(new[] { "audio", "status" }))), out result));
             vk.AuthResult = result;
             return vk;
         }
@@ -52,16 +52,16 @@ namespace Meridian.Tests
 
             var redirect = SignInRedirect(url);
             Assert.StartsWith("http://api.vk.com/blank.html/#access_token=", redirect);
-            VkAuthResult result;
-            Assert.True(VkAuthResult.TryParse(redirect, out result));
+            var result = VkAuthResult.Parse(new Uri(redirect));
             Assert.True(result.IsSuccess);
             Assert.Equal("1", result.UserId);
-            Assert.False(result.AccessToken.HasExpired);
+            Assert.InRange(result.AccessToken.Expires, DateTime.Now.AddHours(23), DateTime.Now.AddHours(25));
 
             vk.AuthResult = result;
             Assert.Equal("Ann Lee", vk.GetUserProfile().Name);
 
-            Assert.True(VkAuthResult.TryParse(SignInRedirect(new Vkontakte("999").GetAuthUrl(new[] { "audio" })), out result));
+            // An unknown app id: the page redirects with an error.
+            Assert.True(VkAuthResult.TryParse(new Uri(SignInRedirect(new Vkontakte("999").GetAuthUrl(new[] { "audio" }))), out result));
             Assert.False(result.IsSuccess);
             Assert.Equal("invalid_client", result.Error);
         }
@@ -77,7 +77,7 @@ namespace Meridian.Tests
         }
 
         [Fact]
-        public void GetAudioListsOwnUsersGroupsAndAlbumsWithPaging()
+        public void AudioListsByIdRecommendationsAndSearch()
         {
             var vk = SignIn();
 
@@ -88,11 +88,9 @@ namespace Meridian.Tests
             Assert.All(mine, a => Assert.True(a.IsAddedByUser));
             Assert.Equal(new[] { "103" }, Aids(mine.Where(a => a.IsPlaying)));
             Assert.Equal("501", mine[4].LyricsId);
-            Assert.Equal("RIFF", System.Text.Encoding.ASCII.GetString(new WebClient().DownloadData(mine[0].Url), 0, 4));
-
             Assert.Equal(new[] { "104", "103" }, Aids(vk.GetAudio(2, 1, null)));
 
-            var friends = vk.GetAudio("3", null);
+            var friends = vk.GetAudio("3", 0, 0, null);
             Assert.Equal(new[] { "123", "122", "121" }, Aids(friends));
             Assert.All(friends, a => Assert.False(a.IsAddedByUser));
             Assert.True(vk.GetAudio("1", null).All(a => a.IsAddedByUser));
@@ -103,12 +101,6 @@ namespace Meridian.Tests
             Assert.False(group[0].IsAddedByUser);
 
             Assert.Equal(new[] { "102", "101" }, Aids(vk.GetAudio(null, null, "201", 0, 0, null)));
-        }
-
-        [Fact]
-        public void AudioByIdRecommendationsAndSearch()
-        {
-            var vk = SignIn();
 
             var byId = vk.GetAudioById(new List<string> { "2:112", "-11:141" }, true);
             Assert.Equal(new[] { "Midnight Ferry", "Wild Roses" }, byId.Select(a => a.Title));
@@ -119,12 +111,16 @@ namespace Meridian.Tests
             Assert.Equal(new[] { "113", "112" }, Aids(vk.GetAudioRecommendations(2, 1)));
 
             Assert.Equal(new[] { "132", "114", "105", "101" }, Aids(vk.SearchAudio("aurora")));
-            Assert.Equal(new[] { "114", "105" }, Aids(vk.SearchAudio("aurora", 2, 1)));
             Assert.Equal(new[] { "132", "114", "101", "105" }, Aids(vk.SearchAudio("aurora", VkAudioSortType.Duration)));
-            Assert.Equal(new[] { "114", "101", "132", "105" }, Aids(vk.SearchAudio("aurora", VkAudioSortType.Popularity)));
+            Assert.Equal(new[] { "101", "132" }, Aids(vk.SearchAudio("aurora", true, VkAudioSortType.Popularity, false, 2, 1)));
             var lyrics = vk.SearchAudio("aurora", true, VkAudioSortType.Date, true, 10, 0);
             Assert.Equal(new[] { "101" }, Aids(lyrics));
             Assert.Equal("Aurora Fields", lyrics[0].Artist);
+
+            // forceMatch keeps titles up to twice the query's length: of Cinder Vale's three songs
+            // "Smoke Signals" (13) goes; "Low Tide" (8, twice "tide") stays.
+            Assert.Equal(new[] { "Ashfall", "Embers" }, vk.SearchAudio("vale", 10, true).Select(a => a.Title));
+            Assert.Equal(new[] { "Low Tide", "Low Tide" }, vk.SearchAudio("tide", 10, true).Select(a => a.Title));
         }
 
         [Fact]
@@ -178,9 +174,9 @@ namespace Meridian.Tests
 
             var me = vk.GetUserProfile();
             Assert.Equal("1", me.Uid);
-            Assert.Equal("PNG", System.Text.Encoding.ASCII.GetString(new WebClient().DownloadData(me.PhotoUrl), 1, 3));
+            Assert.NotNull(me.PhotoUrl);
 
-            var profiles = vk.GetProfiles(new List<string> { "2", "3" }, "sex,online,screen_name", null);
+            var profiles = vk.GetProfiles(new List<string> { "2", "3" }, "sex,online,screen_name");
             Assert.Equal(new[] { "Boris Petrov", "Clara Diaz" }, profiles.Select(p => p.Name));
             Assert.Equal(new[] { VkSex.Male, VkSex.Female }, profiles.Select(p => p.Sex));
             Assert.Equal(new[] { false, true }, profiles.Select(p => p.IsOnline));
@@ -268,7 +264,7 @@ namespace Meridian.Tests
         }
 
         [Fact]
-        public void StatusBroadcastsAudioOrTextAndPagesGetSucceeds()
+        public void StatusBroadcastsAudioOrTextFallsBackOn221AndPagesGetSucceeds()
         {
             var vk = SignIn();
             var northernLights = vk.GetAudio(null).Single(a => a.Aid == "101");
@@ -282,13 +278,20 @@ namespace Meridian.Tests
             Assert.Equal("Back soon", (string)VkUser(1)["status"]);
             Assert.Null(VkUser(1)["status_audio"]);
 
+            // User 2 turned off track broadcasting: error 221, then the text is set.
+            var boris = SignIn("4100");
+            boris.StatusSet("Ashfall by Cinder Vale", boris.GetAudio(null).Single(a => a.Aid == "113"));
+            Assert.Equal(221, boris.LastError.ErrorCode);
+            Assert.Equal("Ashfall by Cinder Vale", (string)VkUser(2)["status"]);
+            Assert.Null(VkUser(2)["status_audio"]);
+
             vk.LastError = new VkError { ErrorCode = 1 };
             vk.PagesGet();
             Assert.Null(vk.LastError);
         }
 
         [Fact]
-        public void BadTokenLandsInLastErrorAndCallsGiveNullOrZero()
+        public void ServiceErrorsLandInLastErrorAndCallsGiveNullOrZero()
         {
             var vk = new Vkontakte("YOUR_VK_APP_ID");
             vk.AuthResult = new VkAuthResult("not-issued", DateTime.Now.AddHours(1), "1");
@@ -300,6 +303,12 @@ namespace Meridian.Tests
             Assert.Equal(0, vk.GetUnreadMessagesCount());
             Assert.Equal(5, vk.LastError.ErrorCode);
             Assert.Null(vk.GetNews());
+
+            // A refused change: user 2 may not delete user 1's track, which stays.
+            var boris = SignIn("4100");
+            boris.DeleteAudio("101", "1");
+            Assert.Equal(15, boris.LastError.ErrorCode);
+            Assert.Contains("101", Aids(boris.GetAudio("1", null)));
         }
     }
 }

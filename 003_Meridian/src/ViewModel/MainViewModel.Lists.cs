@@ -157,8 +157,7 @@ namespace Meridian.ViewModel
                 FindOnVk(results, () =>
                     {
                         var info = App.LastFm.AlbumGetInfo(album.Mbid, album.Artist, album.Title);
-                        if (info == null) return null;
-                        return info.Tracks.Select(t => t.Artist.Name + " - " + t.Title);
+                        return info == null ? null : TrackQueries(info.Tracks);
                     });
             }
         }
@@ -208,11 +207,7 @@ namespace Meridian.ViewModel
         /// </summary>
         public void LastFmSearchTracksByTag(string tag)
         {
-            FindOnVk(NewSearchResults(), () =>
-                {
-                    var tracks = App.LastFm.TagGetTopTracks(tag, LastFmResultsLimit);
-                    return tracks == null ? null : tracks.Select(t => t.Artist.Name + " - " + t.Title);
-                });
+            FindOnVk(NewSearchResults(), () => TrackQueries(App.LastFm.TagGetTopTracks(tag, LastFmResultsLimit)));
         }
 
         /// <summary>
@@ -220,11 +215,7 @@ namespace Meridian.ViewModel
         /// </summary>
         public void LastFmGetArtistTopTracks(string artist)
         {
-            FindOnVk(NewSearchResults(), () =>
-                {
-                    var tracks = App.LastFm.ArtistGetTopTracks(null, artist, true, LastFmResultsLimit);
-                    return tracks == null ? null : tracks.Select(t => t.Artist.Name + " - " + t.Title);
-                });
+            FindOnVk(NewSearchResults(), () => TrackQueries(App.LastFm.ArtistGetTopTracks(null, artist, true, LastFmResultsLimit)));
         }
 
         /// <summary>
@@ -259,10 +250,9 @@ namespace Meridian.ViewModel
         public void SearchNewsAudio(string query)
         {
             var results = NewSearchResults();
-            var hashtag = ToHashtag(query);
             newsSearchShown = true;
             newsSearchOffset = 0;
-            AddInBackground(results, () => SearchNewsAudioPage(hashtag, App.Settings.FirstLoadItemsCount));
+            AddInBackground(results, () => SearchNewsAudioPage(query, App.Settings.FirstLoadItemsCount));
         }
 
         /// <summary>
@@ -271,8 +261,7 @@ namespace Meridian.ViewModel
         public void SearchNewsAudioMore(string query)
         {
             if (!newsSearchShown) return;
-            var hashtag = ToHashtag(query);
-            LoadPage(SearchResults, offset => SearchNewsAudioPage(hashtag, App.Settings.DynamicLoadItemsCount));
+            LoadPage(SearchResults, offset => SearchNewsAudioPage(query, App.Settings.DynamicLoadItemsCount));
         }
 
         /// <summary>
@@ -330,31 +319,16 @@ namespace Meridian.ViewModel
             return App.Vkontakte.SearchAudio(query, true, VkAudioSortType.Popularity, false, count, offset);
         }
 
-        private static string ToHashtag(string query)
-        {
-            query = query.Trim();
-            return query.StartsWith("#") ? query : "#" + query;
-        }
-
         /// <summary>
         /// Reads count posts of the hashtag search from newsSearchOffset on and returns the audio
         /// attached to them.
         /// </summary>
-        private List<VkAudio> SearchNewsAudioPage(string hashtag, int count)
+        private List<VkAudio> SearchNewsAudioPage(string query, int count)
         {
-            var news = App.Vkontakte.SearchNews(hashtag, null, null, null, count, newsSearchOffset);
+            var news = App.Vkontakte.SearchNews(query, null, null, null, count, newsSearchOffset);
             if (news == null) return null;
             newsSearchOffset += count;
-
-            var ids = news.Where(n => n.Attachments != null)
-                .SelectMany(n => n.Attachments)
-                .Where(a => a.Type == VkAttachmentType.Audio)
-                .Select(a => (VkAudioAttachment)a.AttachmentObject)
-                .Select(a => a.OwnerId + ":" + a.Id)
-                .Distinct()
-                .ToList();
-            if (ids.Count == 0) return new List<VkAudio>();
-            return App.Vkontakte.GetAudioById(ids);
+            return GetAttachedAudio(news.Select(n => n.Attachments));
         }
 
         private void FillArtistResults(Func<List<LastFmArtist>> load)
@@ -743,6 +717,11 @@ namespace Meridian.ViewModel
             return songs == null ? null : songs.Select(s => s.ArtistName + " - " + s.Title);
         }
 
+        private static IEnumerable<string> TrackQueries(List<LastFmTrack> tracks)
+        {
+            return tracks == null ? null : tracks.Select(t => t.Artist.Name + " - " + t.Title);
+        }
+
         #endregion
 
         #region Now playing
@@ -804,8 +783,7 @@ namespace Meridian.ViewModel
                                 if (nowPlayingPolled == stream) nowPlayingPolled = null;
                                 if (audios == null || stream != NowPlayingStream) return;
                                 var fresh = audios.Where(a => !list.Any(l => SameNowPlaying(l, a))).ToList();
-                                if (list.Count == 0) fresh.ForEach(list.Add);
-                                else for (var i = fresh.Count - 1; i >= 0; i--) list.Insert(0, fresh[i]);
+                                for (var i = fresh.Count - 1; i >= 0; i--) list.Insert(0, fresh[i]);
                             }));
                     }
                 });

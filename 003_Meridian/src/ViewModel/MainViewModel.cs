@@ -46,7 +46,6 @@ namespace Meridian.ViewModel
 
         // The MediaElement whose MediaEnded is handled here.
         private MediaElement attachedPlayer;
-        private bool isLoadingMore;
         private string artistOfPanel;
         // The copy in my music made by liking the current track, so a second click removes it.
         private VkAudio likedCopy;
@@ -439,33 +438,12 @@ namespace Meridian.ViewModel
         /// </summary>
         public void LoadMore(int count)
         {
-            // An empty list has nothing to page from yet.
-            var list = MyAudio;
-            if (isLoadingMore || !Global.IsAuthorized || list.Count == 0) return;
-            isLoadingMore = true;
-            var offset = list.Count;
-            var playingAid = CurrentAudio != null ? CurrentAudio.Aid : null;
-            ThreadHelper.InvokeAsync(() =>
-            {
-                try
-                {
-                    var audios = App.Vkontakte.GetAudio(count, offset, playingAid);
-                    if (audios == null) return;
-                    Application.Current.Dispatcher.Invoke(new Action(() =>
-                    {
-                        foreach (var audio in audios) list.Add(audio);
-                    }));
-                }
-                finally
-                {
-                    isLoadingMore = false;
-                }
-            });
+            LoadPage(MyAudio, offset => App.Vkontakte.GetAudio(count, offset, PlayingAid()));
         }
 
         private void LoadAlbumAudio(VkAudioAlbum album)
         {
-            var playingAid = CurrentAudio != null ? CurrentAudio.Aid : null;
+            var playingAid = PlayingAid();
             ThreadHelper.InvokeAsync(() =>
             {
                 List<VkAudio> audios;

@@ -38,6 +38,12 @@ namespace Meridian.Views
             if (Closed != null) Closed(this, EventArgs.Empty);
         }
 
+        private void TrayIconBoxClick(object sender, RoutedEventArgs e)
+        {
+            // Minimize hides the window while AddTrayIcon is set, so the icon must be there at once.
+            App.UpdateTrayIcon();
+        }
+
         private void ShowBioBoxClick(object sender, RoutedEventArgs e)
         {
             // MainView shows or hides the bio column when the view model raises ShowBio.
