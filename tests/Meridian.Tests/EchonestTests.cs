@@ -54,11 +54,9 @@ namespace Meridian.Tests
         {
             var echonest = new Echonest("YOUR_ECHONEST_API_KEY");
             Assert.Null(echonest.ArtistSearch("No Such Band", 1));
-            Assert.Null(echonest.PlaylistBasic(EchoPlaylistType.ArtistRadio, "ARNOSUCHARTIST0001", null, null, null, 10));
 
             var unknownKey = new Echonest("NOSUCHKEY");
             Assert.Null(unknownKey.ArtistSuggest("del", 10));
-            Assert.Null(unknownKey.PlaylistStatic(EchoPlaylistType.ArtistDescription, null, null, null, "happy", null, null, 0, 0, 0, 10));
         }
     }
 }

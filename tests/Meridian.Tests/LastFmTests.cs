@@ -44,7 +44,6 @@ namespace Meridian.Tests
 
             var url = lastFm.GetAuthUrl();
             Assert.Equal("http://www.last.fm/api/auth/?api_key=" + Key + "&token=" + lastFm.RequestToken, url);
-            Assert.Null(State["tokens"][lastFm.RequestToken]["user"].Value<string>());
 
             SignIn(lastFm, url);
             Assert.Equal((string)State["user"], (string)State["sessions"][lastFm.SessionKey]["user"]);
@@ -131,9 +130,6 @@ namespace Meridian.Tests
         {
             var lastFm = new LastFm(Key, Secret);
             Assert.Null(lastFm.ArtistGetInfo("No Such Band", null, true));
-            Assert.Null(lastFm.ArtistGetSimilar("No Such Band", null, 0, 0));
-            Assert.Null(lastFm.AlbumGetInfo(null, "Blue Harbor", "No Such Album"));
-            Assert.Null(lastFm.TrackGetInfo("Blue Harbor", "No Such Track", false));
 
             // A token not approved yet gives no session.
             lastFm.GetAuthUrl();

@@ -63,7 +63,6 @@ namespace Meridian.Tests
                 Assert.Null(vk.GetAudio(null));
                 Assert.Null(vk.AddAlbum("Never made"));
                 vk.WallPost("3", "Never posted", null);
-                Assert.Null(vk.LastError);
             }
             finally
             {

@@ -49,6 +49,8 @@ namespace Meridian.ViewModel
         private string artistOfPanel;
         // The copy in my music made by liking the current track, so a second click removes it.
         private VkAudio likedCopy;
+        // The track that was playing when a queued NextAudio took over; the list goes on after it.
+        private VkAudio resumeAfter;
 
         private string status;
         private bool isLoaded;
@@ -412,9 +414,9 @@ namespace Meridian.ViewModel
                     UserPhoto = profile.PhotoUrl;
                 }
 
-                Status = Resources.StatusAudio;
+                ShowLoginProgress(Resources.StatusAudio);
                 var audios = App.Vkontakte.GetAudio(App.Settings.FirstLoadItemsCount, null);
-                Status = Resources.StatusAlbums;
+                ShowLoginProgress(Resources.StatusAlbums);
                 var albums = App.Vkontakte.GetAlbums(null, null, 0, 0);
 
                 Application.Current.Dispatcher.Invoke(new Action(() =>
@@ -428,9 +430,20 @@ namespace Meridian.ViewModel
                     selectedAlbum = allAlbum;
                     RaisePropertyChanged("SelectedAlbum");
                 }));
-                Status = string.Empty;
+                ShowLoginProgress(string.Empty);
                 IsLoaded = true;
             });
+        }
+
+        /// <summary>
+        /// Login's progress texts replace only each other, so a message shown meanwhile (a newer
+        /// version found, buffering) stays.
+        /// </summary>
+        private void ShowLoginProgress(string text)
+        {
+            if (string.IsNullOrEmpty(Status) || Status == Resources.StatusProfile ||
+                Status == Resources.StatusAudio || Status == Resources.StatusAlbums)
+                Status = text;
         }
 
         /// <summary>
@@ -564,6 +577,7 @@ namespace Meridian.ViewModel
         public void PlayAudio(VkAudio audio)
         {
             if (audio == null || string.IsNullOrEmpty(audio.Url)) return;
+            resumeAfter = null;
             if (CurrentAudio != null) CurrentAudio.IsPlaying = false;
             audio.IsPlaying = true;
             CurrentAudio = audio;
@@ -648,8 +662,9 @@ namespace Meridian.ViewModel
         }
 
         /// <summary>
-        /// Plays NextAudio if one is chosen, else the next track of the playing list: a random one
-        /// with Shuffle, the first one after the last with Repeat.
+        /// Plays NextAudio if one is chosen, else the next track of the playing list (after a queued
+        /// track, the one after the track it interrupted): a random one with Shuffle, the first one
+        /// after the last with Repeat.
         /// </summary>
         public void PlayNextAudio()
         {
@@ -657,12 +672,15 @@ namespace Meridian.ViewModel
             {
                 var next = NextAudio;
                 NextAudio = null;
+                // Queued tracks in a row all go back to the track the first one interrupted.
+                var interrupted = resumeAfter ?? CurrentAudio;
                 PlayAudio(next);
+                resumeAfter = interrupted;
                 return;
             }
             var list = GetPlayingList();
             if (list == null || list.Count == 0) return;
-            var index = IndexOfCurrent(list);
+            var index = IndexOfAudio(list, resumeAfter ?? CurrentAudio);
             if (Shuffle) index = RandomIndex(list.Count, index);
             else if (index + 1 < list.Count) index++;
             else if (Repeat) index = 0;
@@ -678,7 +696,7 @@ namespace Meridian.ViewModel
         {
             var list = GetPlayingList();
             if (list == null || list.Count == 0) return;
-            var index = IndexOfCurrent(list);
+            var index = IndexOfAudio(list, CurrentAudio);
             if (Shuffle) index = RandomIndex(list.Count, index);
             else if (index > 0) index--;
             else if (Repeat) index = list.Count - 1;
@@ -696,16 +714,16 @@ namespace Meridian.ViewModel
         }
 
         /// <summary>
-        /// Where the current track is in the list; a reloaded list holds a new object for it, found
-        /// by its ids. -1 if it is not there.
+        /// Where the track is in the list; a reloaded list holds a new object for it, found by its
+        /// ids. -1 if it is not there.
         /// </summary>
-        private int IndexOfCurrent(IList<VkAudio> list)
+        private static int IndexOfAudio(IList<VkAudio> list, VkAudio audio)
         {
-            if (CurrentAudio == null) return -1;
-            var index = list.IndexOf(CurrentAudio);
+            if (audio == null) return -1;
+            var index = list.IndexOf(audio);
             if (index != -1) return index;
             for (var i = 0; i < list.Count; i++)
-                if (list[i].Aid == CurrentAudio.Aid && list[i].OwnerId == CurrentAudio.OwnerId) return i;
+                if (list[i].Aid == audio.Aid && list[i].OwnerId == audio.OwnerId) return i;
             return -1;
         }
 
@@ -828,13 +846,13 @@ namespace Meridian.ViewModel
         }
 
         /// <summary>
-        /// Compares the version the player service publishes with the running one and reports it
-        /// in Status; "no updates" only when reportNoUpdates. callback, if any, gets whether a newer
-        /// version exists.
+        /// Compares the version the player service publishes with the running one and reports a
+        /// newer one in Status; a silent check (not reportNoUpdates) writes nothing else there, so
+        /// it keeps any message already shown. callback, if any, gets whether a newer version exists.
         /// </summary>
         public void CheckForUpdates(Action<bool> callback, bool reportNoUpdates)
         {
-            Status = Resources.StatusCheckUpdates;
+            if (reportNoUpdates) Status = Resources.StatusCheckUpdates;
             ThreadHelper.InvokeAsync(() =>
             {
                 Version latest;
@@ -846,13 +864,13 @@ namespace Meridian.ViewModel
                 catch (WebException ex)
                 {
                     logger.Warn(ex);
-                    Status = string.Empty;
+                    if (reportNoUpdates) Status = string.Empty;
                     return;
                 }
                 var running = Assembly.GetExecutingAssembly().GetName().Version;
                 var available = latest != null && latest > running;
                 if (available) Status = Resources.StatusNewUpdatesAvailable + ": " + latest;
-                else Status = reportNoUpdates ? Resources.StatusNoUpdates : string.Empty;
+                else if (reportNoUpdates) Status = Resources.StatusNoUpdates;
                 if (callback != null)
                     Application.Current.Dispatcher.Invoke(new Action(() => callback(available)));
             });
@@ -875,14 +893,15 @@ namespace Meridian.ViewModel
             ThreadHelper.InvokeAsync(() =>
             {
                 var tags = App.LastFm.ArtistGetTopTags(null, artist, true, 10);
-                if (tags == null || !IsCurrentArtist(artist)) return;
-                Application.Current.Dispatcher.Invoke(new Action(() => ArtistTags = new ObservableCollection<LastFmTag>(tags)));
+                if (!IsCurrentArtist(artist)) return;
+                // An artist Last.fm does not know gets empty lists, not the last artist's.
+                Application.Current.Dispatcher.Invoke(new Action(() => ArtistTags = new ObservableCollection<LastFmTag>(tags ?? new List<LastFmTag>())));
             });
             ThreadHelper.InvokeAsync(() =>
             {
                 var albums = App.LastFm.ArtistGetTopAlbums(null, artist, 10);
-                if (albums == null || !IsCurrentArtist(artist)) return;
-                Application.Current.Dispatcher.Invoke(new Action(() => ArtistAlbums = new ObservableCollection<LastFmAlbum>(albums)));
+                if (!IsCurrentArtist(artist)) return;
+                Application.Current.Dispatcher.Invoke(new Action(() => ArtistAlbums = new ObservableCollection<LastFmAlbum>(albums ?? new List<LastFmAlbum>())));
             });
             LastFmGetSimilarArtists(artist, 20, 6);
             ThreadHelper.InvokeAsync(() => LoadArtistArt(artist));
@@ -946,11 +965,12 @@ namespace Meridian.ViewModel
             ThreadHelper.InvokeAsync(() =>
             {
                 var artists = App.LastFm.ArtistGetSimilar(artist, null, limit, count);
-                if (artists == null || !IsCurrentArtist(artist)) return;
+                if (!IsCurrentArtist(artist)) return;
                 Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
                     SimilarArtists.Clear();
-                    foreach (var similar in artists) SimilarArtists.Add(similar);
+                    if (artists != null)
+                        foreach (var similar in artists) SimilarArtists.Add(similar);
                 }));
             });
         }

@@ -25,6 +25,8 @@ namespace Meridian.Views
 
 		private void SaveButtonClick( object sender, RoutedEventArgs e ) {
 			App.Vkontakte.EditAudio( audio.Aid, audio.OwnerId, ArtistTextBox.Text, TitleTextBox.Text, LyricsTextBox.Text );
+			audio.Title = TitleTextBox.Text;
+			audio.Artist = ArtistTextBox.Text;
 			( (System.Windows.Media.Animation.Storyboard)Resources[ "ClosingAnim" ] ).Begin( this );
 		}
 

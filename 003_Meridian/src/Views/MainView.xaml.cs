@@ -201,6 +201,7 @@ namespace Meridian.Views
                         if (Application.Current != null)
                         Application.Current.Dispatcher.Invoke(new Action(() =>
                         {
+                            LoadingProgressBar.Visibility = Visibility.Collapsed;
                             ShuffleButton.IsChecked = App.Settings.Shuffle;
                             RepeatButton.IsChecked = App.Settings.Repeat;
                         }));
@@ -284,6 +285,8 @@ namespace Meridian.Views
             // truncates, so 0.355 becomes 35.
             App.ViewModel.Volume = (int)(App.Settings.Volume * 100);
             App.ViewModel.Login(true);
+            // A failed sign-in loads nothing, so the loading bar stops here.
+            if (!Global.IsAuthorized) LoadingProgressBar.Visibility = Visibility.Collapsed;
 
             // The status text is cleared when buffering ends.
             MediaElement.BufferingEnded += (s, e) => App.ViewModel.Status = string.Empty;
@@ -1624,9 +1627,8 @@ namespace Meridian.Views
             if (MyAudioList.SelectedIndex == -1) return;
             var audio = (VkAudio)MyAudioList.SelectedItem;
             var audioEditView = new AudioEditView(audio);
+            // Only Save changes the track, in the list as well as on VK.
             audioEditView.ShowDialog();
-            audio.Title = audioEditView.TitleTextBox.Text;
-            audio.Artist = audioEditView.ArtistTextBox.Text;
         }
 
         private void EditAlbumButtonClick(object sender, RoutedEventArgs e)

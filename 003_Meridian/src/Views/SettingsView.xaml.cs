@@ -42,6 +42,8 @@ namespace Meridian.Views
         {
             // Minimize hides the window while AddTrayIcon is set, so the icon must be there at once.
             App.UpdateTrayIcon();
+            // Without the icon the window needs its taskbar button back; MainView hides it with one.
+            Application.Current.MainWindow.ShowInTaskbar = !App.Settings.AddTrayIcon;
         }
 
         private void ShowBioBoxClick(object sender, RoutedEventArgs e)
