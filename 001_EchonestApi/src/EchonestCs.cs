@@ -27,7 +27,7 @@ namespace EchonestApi
 
         /// <summary>
         /// Builds a GET URL from the method path plus each parameter followed by "&amp;", so
-        /// api_key always ends the query. Values are appended as given, without URL encoding.
+        /// api_key always ends the query. Values are appended as given, so callers escape free text.
         /// </summary>
         private string Invoke(string method, IEnumerable<string> parameters)
         {
@@ -52,15 +52,17 @@ namespace EchonestApi
 
             StreamReader sr = new StreamReader(webResponse.GetResponseStream());
             responseString = sr.ReadToEnd();
+            // Closing the reader closes the response and frees its connection.
+            sr.Close();
             return responseString;
         }
 
         public EchoArtist ArtistSearch(string query, int count)
         {
             var args = new List<string>();
-            // The query is appended unencoded, so names containing spaces, "&" or "#" reach the
-            // service as typed.
-            args.Add("name=" + query);
+            // The query is escaped, so names containing spaces, "&" or "#" reach the service as
+            // typed.
+            args.Add("name=" + Uri.EscapeDataString(query));
             if (count > 0) args.Add("results=" + count);
             var resp = Invoke(@"artist/search", args);
             if (string.IsNullOrEmpty(resp)) return null;
@@ -164,9 +166,9 @@ namespace EchonestApi
             }
             if (!string.IsNullOrEmpty(songIds)) args.Add("song_id=" + songIds);
             if (count > 0) args.Add("results=" + count);
-            if (!string.IsNullOrEmpty(mood)) args.Add("mood=" + mood);
-            if (!string.IsNullOrEmpty(style)) args.Add("style=" + style);
-            if (!string.IsNullOrEmpty(description)) args.Add("description=" + description);
+            if (!string.IsNullOrEmpty(mood)) args.Add("mood=" + Uri.EscapeDataString(mood));
+            if (!string.IsNullOrEmpty(style)) args.Add("style=" + Uri.EscapeDataString(style));
+            if (!string.IsNullOrEmpty(description)) args.Add("description=" + Uri.EscapeDataString(description));
             
             // en-US formatting forces a "." decimal separator; under a culture such as de-DE, 0.5
             // would otherwise become "0,5".
@@ -194,7 +196,7 @@ namespace EchonestApi
         public List<string> ArtistSuggest(string query, int count)
         {
             var args = new List<string>();
-            args.Add("name=" + query);
+            args.Add("name=" + Uri.EscapeDataString(query));
             if (count > 0) args.Add("results=" + count);
             var resp = Invoke(@"artist/suggest", args);
             if (string.IsNullOrEmpty(resp)) return null;

@@ -96,6 +96,12 @@ namespace LastFmApi
                 // a service error.
                 webResponse = (HttpWebResponse)webRequest.GetResponse();
             }
+            catch (WebException ex)
+            {
+                // An error status still carries a response; closing it frees the connection.
+                if (ex.Response != null) ex.Response.Close();
+                return null;
+            }
             catch (Exception)
             {
                 return null;
@@ -185,6 +191,11 @@ namespace LastFmApi
             try
             {
                 webResponse = (HttpWebResponse)webRequest.GetResponse();
+            }
+            catch (WebException ex)
+            {
+                if (ex.Response != null) ex.Response.Close();
+                return null;
             }
             catch (Exception)
             {

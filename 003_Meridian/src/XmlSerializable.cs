@@ -21,9 +21,15 @@ namespace Meridian
 
 			// FileMode.Create truncates any existing file at this path.
 			FileStream FileStream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
-			XmlSerializer XmlSerializer = new XmlSerializer(GetType());
-			XmlSerializer.Serialize(FileStream, this);
-			FileStream.Close();
+			try
+			{
+				XmlSerializer XmlSerializer = new XmlSerializer(GetType());
+				XmlSerializer.Serialize(FileStream, this);
+			}
+			finally
+			{
+				FileStream.Close();
+			}
 		}
 
 		public static object Load(Type t, string path)

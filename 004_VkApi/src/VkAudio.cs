@@ -23,6 +23,9 @@ namespace VkApi
                 artist = value;
                 if (PropertyChanged != null)
                     PropertyChanged(this, new PropertyChangedEventArgs("Artist"));
+                // FullTitle includes Artist, so its change is reported as well.
+                if (PropertyChanged != null)
+                    PropertyChanged(this, new PropertyChangedEventArgs("FullTitle"));
             }
         }
 

@@ -88,7 +88,7 @@ namespace VkApi
                 }
                 return null;
             }
-            catch (Exception)
+            catch (Exception) when (!throwExceptions)
             {
                 return null;
             }
@@ -98,7 +98,7 @@ namespace VkApi
         {
             if (Uri.IsWellFormedUriString(uriString, UriKind.RelativeOrAbsolute))
             {
-                return TryParse(new Uri(uriString), out result);
+                return TryParse(new Uri(uriString, UriKind.RelativeOrAbsolute), out result);
             }
             result = null;
             return false;

@@ -209,9 +209,8 @@ namespace VkApi
                 parameters.Add("count", count.ToString());
             }
             var args = Invoke("newsfeed.get", parameters);
-            // Invoke returns null when the download fails, and this dereference then throws
-            // NullReferenceException. Methods that check args == null first return null instead.
-            if (args.Error != null)
+            // Invoke returns null when the download fails.
+            if (args == null || args.Error != null)
             {
                 return null;
             }
@@ -385,7 +384,7 @@ namespace VkApi
                 parameters.Add("offset", offset.ToString());
             }
             var args = Invoke("newsfeed.search", parameters);
-            if (args.Error != null)
+            if (args == null || args.Error != null)
             {
                 return null;
             }
@@ -598,7 +597,7 @@ namespace VkApi
 			}
 
 			var args = Invoke("messages.getHistory", parameters);
-			if (args.Error != null)
+			if (args == null || args.Error != null)
 			{
 				return null;
 			}
@@ -644,7 +643,7 @@ namespace VkApi
             parameters.Add("filters", ((int)VkMessageFilter.Unread).ToString());
 
             var args = Invoke("messages.get", parameters);
-            if (args.Error != null)
+            if (args == null || args.Error != null)
             {
                 // A service error also yields 0, so a zero count cannot be told apart from a
                 // failure except through LastError.
@@ -697,7 +696,7 @@ namespace VkApi
 
 
             var args = Invoke("messages.get", parameters);
-            if (args.Error != null)
+            if (args == null || args.Error != null)
             {
                 return null;
             }
@@ -1681,14 +1680,14 @@ namespace VkApi
 					}
 					else
 					{
-						// A link URL is appended without a trailing comma. An audio that follows
-						// it is therefore joined directly to the URL, while a link that follows an
-						// audio is separated correctly.
+						// A link URL ends in a comma too, so an attachment that follows it stays
+						// separate.
 						sb.Append(((VkLinkAttachment)attachment.AttachmentObject).Url);
+						sb.Append(",");
 					}
 				}
-				// Each audio part ends in a comma, so the value can end with a trailing comma. For
-				// example, one audio gives "audio5_77,".
+				// Each part ends in a comma, so the value ends with a trailing comma. For example,
+				// one audio gives "audio5_77,".
 				parameters.Add("attachments", sb.ToString());
 			}
 
@@ -1954,17 +1953,15 @@ namespace VkApi
                 logger.Error("Status set error:" + LastError.ErrorCode + " " + LastError.ErrorMessage);
             }
 
-			// When status.set returns code 221 the parameters are cleared and rebuilt with the
-			// plain text only. The call below then runs again in every case, so a successful first
-			// call is always followed by a second identical call, and a failed call is retried
-			// once, with text alone after 221 and with the same parameters otherwise. The outcome
-			// of this second call is not checked and does not update LastError.
-			if(LastError != null && LastError.ErrorCode == 221)
+			// When status.set returns code 221 and there is a text, the parameters are cleared and
+			// rebuilt with the plain text only, and the call runs once more. The outcome of this
+			// second call is not checked and does not update LastError.
+			if(LastError != null && LastError.ErrorCode == 221 && text != null)
 			{
 				parameters.Clear();
                 parameters.Add("text", text);
+				Invoke("status.set", parameters);
 			}
-			Invoke("status.set", parameters);
 		}
 
         /// <summary>
@@ -1975,7 +1972,7 @@ namespace VkApi
             var parameters = new Dictionary<string, string>();
 
             var args = Invoke("pages.get", parameters);
-            if (args.Error != null)
+            if (args == null || args.Error != null)
             {
                 return;
             }

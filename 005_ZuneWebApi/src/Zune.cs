@@ -26,14 +26,14 @@ namespace ZuneWebApi
             {
                 builder.Append(method);
             }
-            // Keys and values are appended as given, without URL encoding, each followed by '&'.
+            // Keys are appended as given and values escaped, each pair followed by '&'.
             if (parameters != null)
             {
                 foreach (var param in parameters)
                 {
                     builder.Append(param.Key);
                     builder.Append('=');
-                    builder.Append(param.Value);
+                    builder.Append(Uri.EscapeDataString(param.Value));
                     builder.Append("&");
                 }
             }
@@ -60,6 +60,8 @@ namespace ZuneWebApi
                 {
                     ret = string.Empty;
                 }
+                // Closing the reader closes the response and frees its connection.
+                reader.Close();
                 return ret;
             }
             catch (Exception)

@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Web;
 using Newtonsoft.Json.Linq;
 using static ServiceStandIn.StandInMedia;
 
@@ -43,9 +44,9 @@ namespace ServiceStandIn
             {
                 if (request.Host == "web.playerservice.example") return Site(Uri.UnescapeDataString(request.Path));
 
-                // The POST body comes in windows-1251 and unescaped: its values are hashed as sent.
+                // The POST body comes in windows-1251, URL-encoded: its values are hashed as decoded bytes.
                 var posted = request.Method == "POST" ? Encoding.Latin1.GetString(request.Body).Split('&')
-                    .Select(x => x.Split(new[] { '=' }, 2)).Where(x => x.Length == 2).ToDictionary(x => x[0], x => x[1]) : null;
+                    .Select(x => x.Split(new[] { '=' }, 2)).Where(x => x.Length == 2).ToDictionary(x => x[0], x => HttpUtility.UrlDecode(x[1], Encoding.Latin1)) : null;
                 var p = posted ?? request.Query;
                 var joined = string.Concat(p.Where(x => x.Key != "hash").Select(x => x.Value));
                 var values = posted != null ? Encoding.Latin1.GetBytes(joined) : Encoding.UTF8.GetBytes(joined);

@@ -30,6 +30,8 @@ namespace Meridian.Tests
             var artist = echonest.ArtistSearch("harbor", 1);
             Assert.Equal(("Blue Harbor", EchoId("Blue Harbor")), (artist.Name, artist.Id));
             Assert.Equal(new[] { "Delta Rose" }, echonest.ArtistSuggest("del", 10));
+            // A name with "&" is sent whole, and no artist has it.
+            Assert.Null(echonest.ArtistSearch("Delta Rose & The Ferrymen", 1));
 
             // Artist radio of ";"-separated names, each found by a search (no match is dropped): the seeds in
             // the order given, then their closest similar artists (Aurora Fields 0.9, Blue Harbor 0.83), a song each in turn.
@@ -43,6 +45,7 @@ namespace Meridian.Tests
             Assert.Equal(new[] { "Wild Roses", "Harbor Lights", "River Song", "Low Tide", "Midnight Ferry", "Lighthouse" }, byMood.Select(s => s.Title));
             var byDescription = echonest.PlaylistStatic(EchoPlaylistType.ArtistDescription, null, null, null, null, "post-rock", null, 0, 0, 0, 2);
             Assert.Equal(new[] { "Embers", "Smoke Signals" }, byDescription.Select(s => s.Title));
+            Assert.Empty(echonest.PlaylistStatic(EchoPlaylistType.ArtistDescription, null, null, null, null, "rock & roll", null, 0, 0, 0, 2));
             // By style with a minimum familiarity: of the "indie" artists only Delta Rose (0.63) is familiar enough.
             var byStyle = echonest.PlaylistStatic(EchoPlaylistType.ArtistDescription, null, null, null, null, null, "indie", 0.5, 0.5, 0.6, 2);
             Assert.Equal(new[] { "Wild Roses", "River Song" }, byStyle.Select(s => s.Title));

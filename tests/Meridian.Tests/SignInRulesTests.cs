@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using LastFmApi;
 using VkApi;
@@ -13,6 +14,7 @@ namespace Meridian.Tests
             VkAuthResult result;
             Assert.False(VkAuthResult.TryParse("http://oauth.vk.com/authorize?client_id=1#display=popup", out result));
             Assert.Null(result);
+            Assert.Throws<InvalidOperationException>(() => VkAuthResult.Parse(new Uri("http://oauth.vk.com/authorize?client_id=1#display=popup")));
 
             // Empty pieces and pieces without "=" are skipped.
             var parameters = VkUtils.ParseFragment("a=b=c&&flag&d=");

@@ -29,22 +29,22 @@ namespace Meridian.Tests
         }
 
         [Fact]
-        public void WallPostJoinsAudioAttachmentsWithCommasAndAppendsLinks()
+        public void WallPostJoinsAttachmentsWithCommas()
         {
             var vk = VkTests.SignIn();
             var attachments = new List<VkAttachment>
             {
                 new VkAttachment { Type = VkAttachmentType.Audio, AttachmentObject = new VkAudioAttachment { Id = "122", OwnerId = "3" } },
-                new VkAttachment { Type = VkAttachmentType.Audio, AttachmentObject = new VkAudioAttachment { Id = "131", OwnerId = "-10" } },
-                new VkAttachment { Type = VkAttachmentType.Link, AttachmentObject = new VkLinkAttachment { Url = "http://example.com/mix" } }
+                new VkAttachment { Type = VkAttachmentType.Link, AttachmentObject = new VkLinkAttachment { Url = "http://example.com/mix" } },
+                new VkAttachment { Type = VkAttachmentType.Audio, AttachmentObject = new VkAudioAttachment { Id = "131", OwnerId = "-10" } }
             };
 
             vk.WallPost("2", "Two songs and a link", attachments);
             Assert.Null(vk.LastError);
 
             var post = vk.WallGet("2", 0, 0, VkWallPostFilter.Others, false, false).Single(p => p.Text == "Two songs and a link");
-            Assert.Equal(new[] { "Smoke Signals", "Harbor Lights" }, post.Attachments.Take(2).Select(a => ((VkAudioAttachment)a.AttachmentObject).Title));
-            Assert.Equal("http://example.com/mix", ((VkLinkAttachment)post.Attachments[2].AttachmentObject).Url);
+            Assert.Equal("http://example.com/mix", ((VkLinkAttachment)post.Attachments[1].AttachmentObject).Url);
+            Assert.Equal(new[] { "Smoke Signals", "Harbor Lights" }, post.Attachments.Where(a => a.Type == VkAttachmentType.Audio).Select(a => ((VkAudioAttachment)a.AttachmentObject).Title));
         }
 
         [Fact]
@@ -63,6 +63,12 @@ namespace Meridian.Tests
                 Assert.Null(vk.GetAudio(null));
                 Assert.Null(vk.AddAlbum("Never made"));
                 vk.WallPost("3", "Never posted", null);
+                Assert.Null(vk.GetNews());
+                Assert.Null(vk.SearchNews("harbor", null, null, null, 0, 0));
+                Assert.Null(vk.GetHistory("2", 0, 0));
+                Assert.Null(vk.GetMessages(false, 0, 0, VkMessageFilter.None, 0));
+                Assert.Equal(0, vk.GetUnreadMessagesCount());
+                vk.PagesGet();
             }
             finally
             {

@@ -284,6 +284,10 @@ namespace Meridian.Tests
             Assert.Equal(221, boris.LastError.ErrorCode);
             Assert.Equal("Ashfall by Cinder Vale", (string)VkUser(2)["status"]);
             Assert.Null(VkUser(2)["status_audio"]);
+            // Without a text there is nothing to fall back to, and the status stays.
+            boris.StatusSet(null, boris.GetAudio(null).Single(a => a.Aid == "113"));
+            Assert.Equal(221, boris.LastError.ErrorCode);
+            Assert.Equal("Ashfall by Cinder Vale", (string)VkUser(2)["status"]);
 
             vk.LastError = new VkError { ErrorCode = 1 };
             vk.PagesGet();

@@ -26,6 +26,8 @@ namespace Meridian.Tests
 
             var found = zune.SearchArtist("Aurora Fields").Single();
             Assert.Equal(("Aurora Fields", (string)data["id"]), (found.Name, found.Id));
+            // A term with "&" is sent whole, and no artist starts with it.
+            Assert.Empty(zune.SearchArtist("Cinder Vale & Friends"));
             var info = zune.GetArtistInfo(found.Id);
             Assert.Equal(("Aurora Fields", (string)data["background"], (string)data["deviceBackground"]), (info.Name, info.BackgroundImageId, info.DeviceBackgroundImageId));
             // An artist without images: the player falls back to Last.fm.

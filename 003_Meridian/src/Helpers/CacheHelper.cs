@@ -29,7 +29,13 @@ namespace Meridian.Helpers
         {
             var fileName = uri.Segments[uri.Segments.Length - 1];
             var wc = new WebClient();
-            wc.DownloadFileCompleted += (s, e) => callback.Invoke(path + "\\" + fileName);
+            wc.DownloadFileCompleted += (s, e) =>
+            {
+                // A failed or cancelled download is not cached: what it left is removed and the
+                // callback is not called.
+                if (e.Error == null && !e.Cancelled) callback.Invoke(path + "\\" + fileName);
+                else File.Delete(path + "\\" + fileName);
+            };
             wc.DownloadFileAsync(uri, path + "\\" + fileName);
         }
 

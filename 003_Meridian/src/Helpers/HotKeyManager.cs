@@ -94,6 +94,12 @@ namespace Meridian.Helpers
                 case Keys.MediaStop:
                     App.ViewModel.Stop();
                     break;
+                case Keys.Play:
+                    if (!App.ViewModel.IsPlaying) App.ViewModel.PlayPause();
+                    break;
+                case Keys.Pause:
+                    if (App.ViewModel.IsPlaying) App.ViewModel.PlayPause();
+                    break;
                 case Keys.SelectMedia:
                     if (System.Windows.Application.Current.MainWindow.WindowState == System.Windows.WindowState.Minimized)
                         System.Windows.Application.Current.MainWindow.WindowState = System.Windows.WindowState.Normal;

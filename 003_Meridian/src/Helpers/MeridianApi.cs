@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Web;
 using System.Windows;
 using Meridian.Models;
 using Newtonsoft.Json;
@@ -79,7 +80,7 @@ namespace Meridian.Helpers
                 {
                     query.Append(keyValuePair.Key);
                     query.Append('=');
-                    query.Append(keyValuePair.Value);
+                    query.Append(HttpUtility.UrlEncode(keyValuePair.Value, Encoding.GetEncoding(1251)));
                     query.Append("&");
                     values.Append(keyValuePair.Value);
                 }
@@ -297,18 +298,21 @@ namespace Meridian.Helpers
             var output = new List<TopAudio>();
             for (var i = 0; i < audios.Count; i++)
             {
+                // Deleted or repeated audios come back once or not at all, so each one's place in
+                // the top is found by its id.
+                var place = aids.IndexOf(audios[i].OwnerId + ":" + audios[i].Aid);
                 var topAudio = new TopAudio();
-                if (changes[i] == "new") topAudio.ChangeType = TopAudioChangeType.New;
+                if (changes[place] == "new") topAudio.ChangeType = TopAudioChangeType.New;
                 else
                 {
-                    var change = int.Parse(changes[i]);
+                    var change = int.Parse(changes[place]);
                     if (change > 0) topAudio.ChangeType = TopAudioChangeType.Up;
                     else if (change < 0) topAudio.ChangeType = TopAudioChangeType.Down;
                     else topAudio.ChangeType = TopAudioChangeType.NoChange;
                     topAudio.Change = Math.Abs(change);
                 }
                 topAudio.Audio = audios[i];
-                topAudio.Audio.Title = string.Format("{0}. {1}", i + 1, topAudio.Audio.Title);
+                topAudio.Audio.Title = string.Format("{0}. {1}", place + 1, topAudio.Audio.Title);
                 output.Add(topAudio);
             }
             return output;

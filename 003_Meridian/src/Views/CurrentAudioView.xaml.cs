@@ -80,7 +80,7 @@ namespace Meridian.Views
 				}
 			};
 			// Rebuilds the upcoming list on every track change, using the source chosen at load.
-			App.ViewModel.PropertyChanged += delegate( object s, System.ComponentModel.PropertyChangedEventArgs e ) {
+			System.ComponentModel.PropertyChangedEventHandler currentAudioChanged = delegate( object s, System.ComponentModel.PropertyChangedEventArgs e ) {
 				if( e.PropertyName == "CurrentAudio" ) {
 					if( source != null ) {
 						AudioList.Items.Clear();
@@ -93,6 +93,9 @@ namespace Meridian.Views
 					}
 				}
 			};
+			App.ViewModel.PropertyChanged += currentAudioChanged;
+			// A closed view is taken out of its host for good, so it stops listening then.
+			Unloaded += delegate { App.ViewModel.PropertyChanged -= currentAudioChanged; };
 		}
 
 		/// <summary>

@@ -1616,8 +1616,9 @@ namespace Meridian.Views
             if (App.ViewModel.ScrobbleToVk)
             {
                 // With the status toggle on, the status is set to the current track between ♫
-                // marks. Turning it off sets an empty status.
-                App.ViewModel.UpdateVkStatus("♫ " + App.ViewModel.CurrentAudio.Artist + " - " + App.ViewModel.CurrentAudio.Title + " ♫");
+                // marks (with none yet, PlayAudio sets it for the first one). Turning it off sets
+                // an empty status.
+                if (App.ViewModel.CurrentAudio != null) App.ViewModel.UpdateVkStatus("♫ " + App.ViewModel.CurrentAudio.Artist + " - " + App.ViewModel.CurrentAudio.Title + " ♫");
             }
             else App.ViewModel.UpdateVkStatus("");
         }
@@ -1679,10 +1680,11 @@ namespace Meridian.Views
         private void DeleteAlbumButtonClick(object sender, RoutedEventArgs e)
         {
             var selectedAlbum = App.ViewModel.SelectedAlbum;
+            if (selectedAlbum == null) return;
             App.Vkontakte.AudioDeleteAlbum(selectedAlbum.AlbumId);
-            // The selection moves to the following album before the removal, so the list still has
-            // a selected album once the current one is gone.
-            MyAlbumsList.SelectedIndex += 1;
+            // The selection moves to the following album (the one before for the last) before the
+            // removal, so the list still has a selected album once the current one is gone.
+            MyAlbumsList.SelectedIndex += MyAlbumsList.SelectedIndex < MyAlbumsList.Items.Count - 1 ? 1 : -1;
             App.ViewModel.MyAlbums.Remove(selectedAlbum);
         }
 
