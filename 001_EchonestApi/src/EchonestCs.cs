@@ -32,7 +32,7 @@ namespace EchonestApi
         private string Invoke(string method, IEnumerable<string> parameters)
         {
             var url = new StringBuilder();
-            url.Append("http://developer.echonest.com/api/v4/"); url.Append(method); url.Append("?");
+            url.Append(EchoConst.MethodUrlBase); url.Append(method); url.Append("?");
             if (parameters != null) foreach (var s in parameters) { url.Append(s); url.Append("&"); }
             url.Append("api_key="); url.Append(ApiKey);
             var webRequest = (HttpWebRequest)WebRequest.Create(url.ToString());
@@ -211,7 +211,7 @@ namespace EchonestApi
     public class EchoConst
     {
         /// <summary>
-        /// Duplicates the base URL hard-coded in Invoke; changing one does not change the other.
+        /// Every request address starts with this base, followed by the method path.
         /// </summary>
         public const string MethodUrlBase = "http://developer.echonest.com/api/v4/";
     }

@@ -63,7 +63,7 @@ namespace LastFmApi
             var requestBuilder = new StringBuilder();
             // Each key is appended as given. Only values are escaped, so keys must already be
             // URL-safe.
-            requestBuilder.Append("http://ws.audioscrobbler.com/2.0/?method=");
+            requestBuilder.Append(LastFmConst.MethodUrlBase);
             requestBuilder.Append(method);
             // Every parameter ends with "&". The loop leaves no trailing separator, because
             // api_key is always added last, after it.
@@ -264,7 +264,7 @@ namespace LastFmApi
             // call therefore refers to a token this instance no longer holds.
             this.AuthGetToken();
             var requestBuilder = new StringBuilder();
-            requestBuilder.Append("http://www.last.fm/api/auth/?");
+            requestBuilder.Append(LastFmConst.AuthorizationUrlBase);
             requestBuilder.Append("api_key=");
             requestBuilder.Append(this.ApiKey);
             requestBuilder.Append("&token=");

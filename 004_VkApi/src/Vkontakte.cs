@@ -76,12 +76,11 @@ namespace VkApi
 			// "audio,status". The token is returned in the redirect, as response_type is token.
 			var uparam = new Dictionary<string, string>();
 			uparam.Add("client_id", AppId);
-			uparam.Add("redirect_uri", "http://api.vk.com/blank.html/");
+			uparam.Add("redirect_uri", VkConst.RedirectUrl);
 			uparam.Add("response_type", "token");
 			uparam.Add("display", "popup");
 			uparam.Add("scope", String.Join(",", scopeSettings));
-			var url = "https://oauth.vk.com/authorize?" + VkUtils.ToUrlParamString(uparam);
-			return url;
+			return VkConst.AuthorizationUrlBase + VkUtils.ToUrlParamString(uparam);
 		}
 
 		/// <summary>
@@ -95,7 +94,7 @@ namespace VkApi
 			// Every call carries the access token in the URL, so AuthResult must be set before any
 			// method is called; otherwise this throws.
 			var query = new StringBuilder();
-			query.Append("https://api.vk.com/method/");
+			query.Append(VkConst.MethodUrlBase);
 			query.Append(method);
 			query.Append("?access_token=" + AuthResult.AccessToken.Token);
 
@@ -172,12 +171,12 @@ namespace VkApi
         /// </summary>
         public List<VkNewsEntry> GetNews()
         {
-            return GetNews(null, null, null, null, 100);
+            return GetNews(null, null, null, null, VkConst.MaxNews);
         }
 
         public List<VkNewsEntry> GetNews(string filters)
         {
-            return GetNews(null, filters, null, null, 100);
+            return GetNews(null, filters, null, null, VkConst.MaxNews);
         }
 
 		public List<VkNewsEntry> GetNews(int count)
@@ -739,12 +738,12 @@ namespace VkApi
         /// <param name="query">Текст поискового запроса</param>
         public List<VkAudio> SearchAudio(string query)
         {
-            return SearchAudio(query, true, VkAudioSortType.Date, false, 200, 0);
+            return SearchAudio(query, true, VkAudioSortType.Date, false, VkConst.MaxAudio, 0);
         }
 
         public List<VkAudio> SearchAudio(string query, VkAudioSortType sortType)
         {
-            return SearchAudio(query, true, sortType, false, 200, 0);
+            return SearchAudio(query, true, sortType, false, VkConst.MaxAudio, 0);
         }
 
         public List<VkAudio> SearchAudio(string query, int count, VkAudioSortType sortType)

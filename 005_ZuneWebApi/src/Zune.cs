@@ -160,7 +160,7 @@ namespace ZuneWebApi
         { 
             //equals: http://catalog.zune.net/v3.2/en-US/image/00043e70-1401-4600-a11e-3e9c441dffde?width=400&height=300
 
-            return "http://catalog.zune.net/v3.2/en-US/image/" + id + "?width=" + width + "&height=" + height;
+            return ZuneConst.MethodUrlBase + "image/" + id + "?width=" + width + "&height=" + height;
         }
     }
 }
