@@ -96,14 +96,14 @@ namespace EchonestApi
                     var names = artists.Split(new[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
                     foreach (var name in names)
                     {
-                        var artistName = ArtistSearch(name, 1);
-                        if (artistName != null) args.Add("artist_id=" + artistName.Id);
+                        var artist = ArtistSearch(name, 1);
+                        if (artist != null) args.Add("artist_id=" + artist.Id);
                     }
                 }
                 else
                 {
-                    var artistName = ArtistSearch(artists, 1);
-                    if (artistName != null) args.Add("artist_id=" + artistName.Id);
+                    var artist = ArtistSearch(artists, 1);
+                    if (artist != null) args.Add("artist_id=" + artist.Id);
                 }
             }
             if (!string.IsNullOrEmpty(songIds)) args.Add("song_id=" + songIds);
@@ -147,14 +147,14 @@ namespace EchonestApi
                     var names = artists.Split(new[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
                     foreach (var name in names)
                     {
-                        var artistName = ArtistSearch(name, 1);
-                        if (artistName != null) args.Add("artist_id=" + artistName.Id);
+                        var artist = ArtistSearch(name, 1);
+                        if (artist != null) args.Add("artist_id=" + artist.Id);
                     }
                 }
                 else
                 {
-                    var artistName = ArtistSearch(artists, 1);
-                    if (artistName != null) args.Add("artist_id=" + artistName.Id);
+                    var artist = ArtistSearch(artists, 1);
+                    if (artist != null) args.Add("artist_id=" + artist.Id);
                 }
             }
 

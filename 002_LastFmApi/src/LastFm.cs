@@ -1125,20 +1125,20 @@ namespace LastFmApi
             var trackInfo = new LastFmTrack();
             var track = doc.Element("track");
             trackInfo.Title = track.Element("name").Value;
-            var a = new LastFmArtist();
-            a.Name = track.Element("artist").Element("name").Value;
-            a.Mbid = track.Element("artist").Element("mbid").Value;
-            trackInfo.Artist = a;
+            var trackArtist = new LastFmArtist();
+            trackArtist.Name = track.Element("artist").Element("name").Value;
+            trackArtist.Mbid = track.Element("artist").Element("mbid").Value;
+            trackInfo.Artist = trackArtist;
 
             // The album is optional in track info. Without it, both Album and the images stay
             // unset.
             if (track.Element("album") != null)
             {
-                var t = new LastFmAlbum();
+                var album = new LastFmAlbum();
                 // The album's name is read from a title element here, not name.
-                t.Title = track.Element("album").Element("title").Value;
-                t.Artist = track.Element("album").Element("artist").Value;
-                trackInfo.Album = t;
+                album.Title = track.Element("album").Element("title").Value;
+                album.Artist = track.Element("album").Element("artist").Value;
+                trackInfo.Album = album;
             }
 
             if (track.Element("album") != null)
@@ -1262,10 +1262,10 @@ namespace LastFmApi
 
             var doc = XElement.Parse(response);
             // artist/bio/content must all be present, or this throws.
-            var b = doc.Element("artist").Element("bio").Element("content");
+            var bioContent = doc.Element("artist").Element("bio").Element("content");
             // The content arrives HTML-escaped. Decoding turns entities such as "&amp;" back into
             // "&", but any HTML tags in the text remain.
-            return WebUtility.HtmlDecode(b.Value);
+            return WebUtility.HtmlDecode(bioContent.Value);
         }
 
         /// <summary>
@@ -1306,29 +1306,29 @@ namespace LastFmApi
             }
 
             var doc = XElement.Parse(response);
-            var a = new List<string>();
+            var imageUrls = new List<string>();
             foreach (var image in doc.Descendants("image"))
             {
                 if (!small)
                 {
                     // When small is false, the first listed size of each image is taken.
-                    a.Add(image.Element("sizes").Elements("size").First().Value);
+                    imageUrls.Add(image.Element("sizes").Elements("size").First().Value);
                 }
                 else
                 {
                     // When small is true, the size named "large" is taken. An image without that
                     // size makes First() throw InvalidOperationException.
-                    a.Add(image.Element("sizes").Elements("size").Where(x => x.Attribute("name").Value == "large").First().Value);
+                    imageUrls.Add(image.Element("sizes").Elements("size").Where(x => x.Attribute("name").Value == "large").First().Value);
                 }
             }
 
             // One URL is picked at random from all collected images. When there are none, the
             // method returns null.
-            if (a.Count > 0)
+            if (imageUrls.Count > 0)
             {
                 // Seeding from TickCount means calls within the same tick return the same pick.
                 var r = new Random(Environment.TickCount);
-                return a[r.Next(a.Count)];
+                return imageUrls[r.Next(imageUrls.Count)];
             }
             else
             {

@@ -137,8 +137,7 @@ namespace VkApi
 
 			webclient.Dispose();
 
-			var args = new VkRequestEventArgs(method, responseString);
-			return args;
+			return new VkRequestEventArgs(method, responseString);
 		}
 
         /// <summary>
@@ -216,19 +215,19 @@ namespace VkApi
             // A service error arrives as an "error" object in an otherwise well-formed response.
             // It is copied into LastError, and the method returns null. LastError is not cleared
             // on success here, so it can still hold an older error.
-            var answerString = (JObject)args.Result;
-            if (answerString["error"] != null)
+            var answer = (JObject)args.Result;
+            if (answer["error"] != null)
             {
                 LastError = new VkError();
-                LastError.ErrorCode = int.Parse(answerString["error"]["error_code"].ToString());
-                LastError.ErrorMessage = answerString["error"]["error_msg"].ToString();
+                LastError.ErrorCode = int.Parse(answer["error"]["error_code"].ToString());
+                LastError.ErrorMessage = answer["error"]["error_msg"].ToString();
                 return null;
             }
             var news = new List<VkNewsEntry>();
 			var profiles = new List<VkProfile>();
 			var groups = new List<VkGroup>();
 
-			foreach (var p in answerString["response"]["profiles"].Children())
+			foreach (var p in answer["response"]["profiles"].Children())
 			{
 				VkProfile profile = new VkProfile();
 				profile.Uid = p["uid"].ToString();
@@ -248,7 +247,7 @@ namespace VkApi
 				profiles.Add(profile);
 			}
 
-			foreach (var g in answerString["response"]["groups"].Children())
+			foreach (var g in answer["response"]["groups"].Children())
 			{
 				VkGroup group = new VkGroup();
 				group.Gid = g["gid"].ToString();
@@ -263,7 +262,7 @@ namespace VkApi
 
             // Items are read after the profiles and groups lists have been filled, because the
             // sender lookup below searches those lists.
-            foreach (var n in answerString["response"]["items"].Children())
+            foreach (var n in answer["response"]["items"].Children())
 			{
 				VkNewsEntry entry = new VkNewsEntry();
 				entry.Type = VkNewsEntry.ParseType(n["type"].ToString());
@@ -387,12 +386,12 @@ namespace VkApi
             {
                 return null;
             }
-            var answerString = (JObject)args.Result;
-            if (answerString["error"] != null)
+            var answer = (JObject)args.Result;
+            if (answer["error"] != null)
             {
                 LastError = new VkError();
-                LastError.ErrorCode = int.Parse(answerString["error"]["error_code"].ToString());
-                LastError.ErrorMessage = answerString["error"]["error_msg"].ToString();
+                LastError.ErrorCode = int.Parse(answer["error"]["error_code"].ToString());
+                LastError.ErrorMessage = answer["error"]["error_msg"].ToString();
                 return null;
             }
 
@@ -400,7 +399,7 @@ namespace VkApi
 
 			// In this response an element without child values, such as a leading count number, is
 			// skipped. Only objects become entries.
-			foreach (var n in answerString["response"].Children())
+			foreach (var n in answer["response"].Children())
 			{
                 if (n.HasValues)
                 {
@@ -531,12 +530,12 @@ namespace VkApi
 				return null;
 			}
 
-			var answerString = (JObject)args.Result;
-			if (answerString["error"] != null)
+			var answer = (JObject)args.Result;
+			if (answer["error"] != null)
 			{
 				LastError = new VkError();
-				LastError.ErrorCode = int.Parse(answerString["error"]["error_code"].ToString());
-				LastError.ErrorMessage = answerString["error"]["error_msg"].ToString();
+				LastError.ErrorCode = int.Parse(answer["error"]["error_code"].ToString());
+				LastError.ErrorMessage = answer["error"]["error_msg"].ToString();
                 // Only this method and StatusSet log service errors. The others record them only
                 // in LastError.
                 logger.Error("Get profiles error:" + LastError.ErrorCode + " " + LastError.ErrorMessage);
@@ -544,7 +543,7 @@ namespace VkApi
 			}
 
 			var profiles = new List<VkProfile>();
-			var objects = answerString["response"].Children();
+			var objects = answer["response"].Children();
 
 			foreach (var a in objects)
 			{
@@ -601,17 +600,17 @@ namespace VkApi
 				return null;
 			}
 
-			var answerString = (JObject)args.Result;
-			if (answerString["error"] != null)
+			var answer = (JObject)args.Result;
+			if (answer["error"] != null)
 			{
 				LastError = new VkError();
-				LastError.ErrorCode = int.Parse(answerString["error"]["error_code"].ToString());
-				LastError.ErrorMessage = answerString["error"]["error_msg"].ToString();
+				LastError.ErrorCode = int.Parse(answer["error"]["error_code"].ToString());
+				LastError.ErrorMessage = answer["error"]["error_msg"].ToString();
 				return null;
 			}
 
 			var messages = new List<VkMessage>();
-			var objects = answerString["response"].Children();
+			var objects = answer["response"].Children();
 
 			foreach (var a in objects)
 			{
@@ -649,22 +648,22 @@ namespace VkApi
                 return 0;
             }
 
-            var answerString = (JObject)args.Result;
-            if (answerString["error"] != null)
+            var answer = (JObject)args.Result;
+            if (answer["error"] != null)
             {
                 LastError = new VkError();
-                LastError.ErrorCode = int.Parse(answerString["error"]["error_code"].ToString());
-                LastError.ErrorMessage = answerString["error"]["error_msg"].ToString();
+                LastError.ErrorCode = int.Parse(answer["error"]["error_code"].ToString());
+                LastError.ErrorMessage = answer["error"]["error_msg"].ToString();
                 return 0;
             }
 
             var count = 0;
 
-            if (answerString["response"].HasValues)
+            if (answer["response"].HasValues)
             {
                 // The first element of the response array is taken as the total count. A response
                 // with no values gives 0.
-                count = (int)answerString["response"][0];
+                count = (int)answer["response"][0];
             }
 
             return count;
@@ -700,17 +699,17 @@ namespace VkApi
                 return null;
             }
 
-            var answerString = (JObject)args.Result;
-            if (answerString["error"] != null)
+            var answer = (JObject)args.Result;
+            if (answer["error"] != null)
             {
                 LastError = new VkError();
-                LastError.ErrorCode = int.Parse(answerString["error"]["error_code"].ToString());
-                LastError.ErrorMessage = answerString["error"]["error_msg"].ToString();
+                LastError.ErrorCode = int.Parse(answer["error"]["error_code"].ToString());
+                LastError.ErrorMessage = answer["error"]["error_msg"].ToString();
                 return null;
             }
 
             var messages = new List<VkMessage>();
-            var objects = answerString["response"].Children();
+            var objects = answer["response"].Children();
 
             foreach (var a in objects)
             {
@@ -817,19 +816,19 @@ namespace VkApi
                 return null;
             }
 
-            var answerString = (JObject)args.Result;
-            if (answerString["error"] != null)
+            var answer = (JObject)args.Result;
+            if (answer["error"] != null)
             {
                 LastError = new VkError();
-                LastError.ErrorCode = int.Parse(answerString["error"]["error_code"].ToString());
-                LastError.ErrorMessage = answerString["error"]["error_msg"].ToString();
+                LastError.ErrorCode = int.Parse(answer["error"]["error_code"].ToString());
+                LastError.ErrorMessage = answer["error"]["error_msg"].ToString();
                 return null;
             }
 
             var audios = new List<VkAudio>();
 
 
-            foreach (var a in answerString["response"].Children())
+            foreach (var a in answer["response"].Children())
             {
                 if (a.HasValues)
                 {
@@ -968,18 +967,18 @@ namespace VkApi
 				return null;
 			}
 
-			var answerString = (JObject)args.Result;
-			if (answerString["error"] != null)
+			var answer = (JObject)args.Result;
+			if (answer["error"] != null)
 			{
 				LastError = new VkError();
-				LastError.ErrorCode = int.Parse(answerString["error"]["error_code"].ToString());
-				LastError.ErrorMessage = answerString["error"]["error_msg"].ToString();
+				LastError.ErrorCode = int.Parse(answer["error"]["error_code"].ToString());
+				LastError.ErrorMessage = answer["error"]["error_msg"].ToString();
 				return null;
 			}
 
 			var audios = new List<VkAudio>();
 
-			foreach (var a in answerString["response"].Children())
+			foreach (var a in answer["response"].Children())
 			{
 				var audio = new VkAudio();
 				audio.Aid = a["aid"].ToString();
@@ -1027,17 +1026,17 @@ namespace VkApi
             
             var sb = new StringBuilder();
 
-            foreach (var aid in audios)
+            foreach (var audioId in audios)
             {
                 // Ids are given as owner_id:aid and re-joined as owner_id_aid. Entries with fewer
                 // than two parts are skipped silently. For example, "5:77" and "bad" produce only
                 // "5_77".
-                var aud = aid.Split(new[] { ":" }, StringSplitOptions.RemoveEmptyEntries);
-                if (aud.Length >= 2)
+                var idParts = audioId.Split(new[] { ":" }, StringSplitOptions.RemoveEmptyEntries);
+                if (idParts.Length >= 2)
                 {
-                    sb.Append(aud[0]);
+                    sb.Append(idParts[0]);
                     sb.Append("_");
-                    sb.Append(aud[1]);
+                    sb.Append(idParts[1]);
                     sb.Append(",");
                 }
             }
@@ -1062,18 +1061,18 @@ namespace VkApi
                 return null;
             }
 
-            var answerString = (JObject)args.Result;
-            if (answerString["error"] != null)
+            var answer = (JObject)args.Result;
+            if (answer["error"] != null)
             {
                 LastError = new VkError();
-                LastError.ErrorCode = int.Parse(answerString["error"]["error_code"].ToString());
-                LastError.ErrorMessage = answerString["error"]["error_msg"].ToString();
+                LastError.ErrorCode = int.Parse(answer["error"]["error_code"].ToString());
+                LastError.ErrorMessage = answer["error"]["error_msg"].ToString();
                 return null;
             }
 
             var result = new List<VkAudio>();
 
-            foreach (var a in answerString["response"].Children())
+            foreach (var a in answer["response"].Children())
             {
                 var audio = new VkAudio();
                 audio.Aid = a["aid"].ToString();
@@ -1125,18 +1124,18 @@ namespace VkApi
                 return null;
             }
 
-            var answerString = (JObject)args.Result;
-            if (answerString["error"] != null)
+            var answer = (JObject)args.Result;
+            if (answer["error"] != null)
             {
                 LastError = new VkError();
-                LastError.ErrorCode = int.Parse(answerString["error"]["error_code"].ToString());
-                LastError.ErrorMessage = answerString["error"]["error_msg"].ToString();
+                LastError.ErrorCode = int.Parse(answer["error"]["error_code"].ToString());
+                LastError.ErrorMessage = answer["error"]["error_msg"].ToString();
                 return null;
             }
 
             var audios = new List<VkAudio>();
 
-            foreach (var a in answerString["response"].Children())
+            foreach (var a in answer["response"].Children())
             {
                 var audio = new VkAudio();
                 audio.Aid = a["aid"].ToString();
@@ -1186,12 +1185,12 @@ namespace VkApi
                 return;
             }
 
-            var answerString = (JObject)args.Result;
-            if (answerString["error"] != null)
+            var answer = (JObject)args.Result;
+            if (answer["error"] != null)
             {
                 LastError = new VkError();
-                LastError.ErrorCode = int.Parse(answerString["error"]["error_code"].ToString());
-                LastError.ErrorMessage = answerString["error"]["error_msg"].ToString();
+                LastError.ErrorCode = int.Parse(answer["error"]["error_code"].ToString());
+                LastError.ErrorMessage = answer["error"]["error_msg"].ToString();
                 return;
             }
         }
@@ -1243,19 +1242,19 @@ namespace VkApi
                 return null;
             }
 
-            var answerString = (JObject)args.Result;
-            if (answerString["error"] != null)
+            var answer = (JObject)args.Result;
+            if (answer["error"] != null)
             {
                 LastError = new VkError();
-                LastError.ErrorCode = int.Parse(answerString["error"]["error_code"].ToString());
-                LastError.ErrorMessage = answerString["error"]["error_msg"].ToString();
+                LastError.ErrorCode = int.Parse(answer["error"]["error_code"].ToString());
+                LastError.ErrorMessage = answer["error"]["error_msg"].ToString();
                 return null;
             }
 
             var albums = new List<VkAudioAlbum>();
             
 
-            foreach (var a in answerString["response"].Children())
+            foreach (var a in answer["response"].Children())
             {
                 if (a.HasValues)
                 {
@@ -1294,20 +1293,20 @@ namespace VkApi
                 return null;
             }
 
-            var answerString = (JObject)args.Result;
-            if (answerString["error"] != null)
+            var answer = (JObject)args.Result;
+            if (answer["error"] != null)
             {
                 LastError = new VkError();
-                LastError.ErrorCode = int.Parse(answerString["error"]["error_code"].ToString());
-                LastError.ErrorMessage = answerString["error"]["error_msg"].ToString();
+                LastError.ErrorCode = int.Parse(answer["error"]["error_code"].ToString());
+                LastError.ErrorMessage = answer["error"]["error_msg"].ToString();
                 return null;
             }
 
             var lyrics = string.Empty;
             // A missing text field yields an empty string, while failures yield null.
-            if (answerString["response"]["text"] != null)
+            if (answer["response"]["text"] != null)
             {
-                lyrics = WebUtility.HtmlDecode(answerString["response"]["text"].ToString());
+                lyrics = WebUtility.HtmlDecode(answer["response"]["text"].ToString());
             }
 
             return lyrics;
@@ -1335,16 +1334,16 @@ namespace VkApi
                 return null;
             }
 
-            var answerString = (JObject)args.Result;
-            if (answerString["error"] != null)
+            var answer = (JObject)args.Result;
+            if (answer["error"] != null)
             {
                 LastError = new VkError();
-                LastError.ErrorCode = int.Parse(answerString["error"]["error_code"].ToString());
-                LastError.ErrorMessage = answerString["error"]["error_msg"].ToString();
+                LastError.ErrorCode = int.Parse(answer["error"]["error_code"].ToString());
+                LastError.ErrorMessage = answer["error"]["error_msg"].ToString();
                 return null;
             }
 
-            return answerString["response"]["album_id"].ToString();
+            return answer["response"]["album_id"].ToString();
         }
 
         /// <summary>
@@ -1371,19 +1370,19 @@ namespace VkApi
                 return null;
             }
 
-            var answerString = (JObject)args.Result;
-            if (answerString["error"] != null)
+            var answer = (JObject)args.Result;
+            if (answer["error"] != null)
             {
                 LastError = new VkError();
-                LastError.ErrorCode = int.Parse(answerString["error"]["error_code"].ToString());
-                LastError.ErrorMessage = answerString["error"]["error_msg"].ToString();
+                LastError.ErrorCode = int.Parse(answer["error"]["error_code"].ToString());
+                LastError.ErrorMessage = answer["error"]["error_msg"].ToString();
                 return null;
             }
 
             // Successful calls from here on clear LastError, whereas the read methods leave it
             // untouched on success.
             LastError = null;
-            return answerString["response"].ToString();
+            return answer["response"].ToString();
         }
 
         /// <summary>
@@ -1409,12 +1408,12 @@ namespace VkApi
                 return;
             }
 
-            var answerString = (JObject)args.Result;
-            if (answerString["error"] != null)
+            var answer = (JObject)args.Result;
+            if (answer["error"] != null)
             {
                 LastError = new VkError();
-                LastError.ErrorCode = int.Parse(answerString["error"]["error_code"].ToString());
-                LastError.ErrorMessage = answerString["error"]["error_msg"].ToString();
+                LastError.ErrorCode = int.Parse(answer["error"]["error_code"].ToString());
+                LastError.ErrorMessage = answer["error"]["error_msg"].ToString();
                 return;
             }
 
@@ -1449,12 +1448,12 @@ namespace VkApi
                 return;
             }
 
-            var answerString = (JObject)args.Result;
-            if (answerString["error"] != null)
+            var answer = (JObject)args.Result;
+            if (answer["error"] != null)
             {
                 LastError = new VkError();
-                LastError.ErrorCode = int.Parse(answerString["error"]["error_code"].ToString());
-                LastError.ErrorMessage = answerString["error"]["error_msg"].ToString();
+                LastError.ErrorCode = int.Parse(answer["error"]["error_code"].ToString());
+                LastError.ErrorMessage = answer["error"]["error_msg"].ToString();
                 return;
             }
 
@@ -1484,12 +1483,12 @@ namespace VkApi
                 return;
             }
 
-            var answerString = (JObject)args.Result;
-            if (answerString["error"] != null)
+            var answer = (JObject)args.Result;
+            if (answer["error"] != null)
             {
                 LastError = new VkError();
-                LastError.ErrorCode = int.Parse(answerString["error"]["error_code"].ToString());
-                LastError.ErrorMessage = answerString["error"]["error_msg"].ToString();
+                LastError.ErrorCode = int.Parse(answer["error"]["error_code"].ToString());
+                LastError.ErrorMessage = answer["error"]["error_msg"].ToString();
                 return;
             }
 
@@ -1517,12 +1516,12 @@ namespace VkApi
                 return;
             }
 
-            var answerString = (JObject)args.Result;
-            if (answerString["error"] != null)
+            var answer = (JObject)args.Result;
+            if (answer["error"] != null)
             {
                 LastError = new VkError();
-                LastError.ErrorCode = int.Parse(answerString["error"]["error_code"].ToString());
-                LastError.ErrorMessage = answerString["error"]["error_msg"].ToString();
+                LastError.ErrorCode = int.Parse(answer["error"]["error_code"].ToString());
+                LastError.ErrorMessage = answer["error"]["error_msg"].ToString();
                 return;
             }
 
@@ -1605,17 +1604,17 @@ namespace VkApi
 				return null;
 			}
 
-			var answerString = (JObject)args.Result;
-			if (answerString["error"] != null)
+			var answer = (JObject)args.Result;
+			if (answer["error"] != null)
 			{
 				LastError = new VkError();
-				LastError.ErrorCode = int.Parse(answerString["error"]["error_code"].ToString());
-				LastError.ErrorMessage = answerString["error"]["error_msg"].ToString();
+				LastError.ErrorCode = int.Parse(answer["error"]["error_code"].ToString());
+				LastError.ErrorMessage = answer["error"]["error_msg"].ToString();
 				return null;
 			}
 
 			var profiles = new List<VkProfile>();
-			var objects = answerString["response"].Children();
+			var objects = answer["response"].Children();
 
 			foreach (var a in objects)
 			{
@@ -1701,12 +1700,12 @@ namespace VkApi
 				return;
 			}
 
-			var answerString = (JObject)args.Result;
-			if (answerString["error"] != null)
+			var answer = (JObject)args.Result;
+			if (answer["error"] != null)
 			{
 				LastError = new VkError();
-				LastError.ErrorCode = int.Parse(answerString["error"]["error_code"].ToString());
-				LastError.ErrorMessage = answerString["error"]["error_msg"].ToString();
+				LastError.ErrorCode = int.Parse(answer["error"]["error_code"].ToString());
+				LastError.ErrorMessage = answer["error"]["error_msg"].ToString();
 				return;
 			}
 		}
@@ -1764,18 +1763,18 @@ namespace VkApi
 				return null;
 			}
 
-			var answerString = (JObject)args.Result;
-			if (answerString["error"] != null)
+			var answer = (JObject)args.Result;
+			if (answer["error"] != null)
 			{
 				LastError = new VkError();
-				LastError.ErrorCode = int.Parse(answerString["error"]["error_code"].ToString());
-				LastError.ErrorMessage = answerString["error"]["error_msg"].ToString();
+				LastError.ErrorCode = int.Parse(answer["error"]["error_code"].ToString());
+				LastError.ErrorMessage = answer["error"]["error_msg"].ToString();
 				return null;
 			}
 
 			var wallPosts = new List<VkWallPost>();
 
-			foreach (var a in answerString["response"].Children())
+			foreach (var a in answer["response"].Children())
 			{
 				if (a.HasValues)
 				{
@@ -1873,17 +1872,17 @@ namespace VkApi
 				return null;
 			}
 
-			var answerString = (JObject)args.Result;
-			if (answerString["error"] != null)
+			var answer = (JObject)args.Result;
+			if (answer["error"] != null)
 			{
 				LastError = new VkError();
-				LastError.ErrorCode = int.Parse(answerString["error"]["error_code"].ToString());
-				LastError.ErrorMessage = answerString["error"]["error_msg"].ToString();
+				LastError.ErrorCode = int.Parse(answer["error"]["error_code"].ToString());
+				LastError.ErrorMessage = answer["error"]["error_msg"].ToString();
 				return null;
 			}
 
 			var groups = new List<VkGroup>();
-			var objects = answerString["response"].Children();
+			var objects = answer["response"].Children();
 
 			foreach (var a in objects)
 			{
@@ -1943,12 +1942,12 @@ namespace VkApi
                 return;
             }
 
-            var answerString = (JObject)args.Result;
-            if (answerString["error"] != null)
+            var answer = (JObject)args.Result;
+            if (answer["error"] != null)
             {
                 LastError = new VkError();
-                LastError.ErrorCode = int.Parse(answerString["error"]["error_code"].ToString());
-                LastError.ErrorMessage = answerString["error"]["error_msg"].ToString();
+                LastError.ErrorCode = int.Parse(answer["error"]["error_code"].ToString());
+                LastError.ErrorMessage = answer["error"]["error_msg"].ToString();
                 logger.Error("Status set error:" + LastError.ErrorCode + " " + LastError.ErrorMessage);
             }
 
@@ -1976,12 +1975,12 @@ namespace VkApi
                 return;
             }
 
-            var answerString = (JObject)args.Result;
-            if (answerString["error"] != null)
+            var answer = (JObject)args.Result;
+            if (answer["error"] != null)
             {
                 LastError = new VkError();
-                LastError.ErrorCode = int.Parse(answerString["error"]["error_code"].ToString());
-                LastError.ErrorMessage = answerString["error"]["error_msg"].ToString();
+                LastError.ErrorCode = int.Parse(answer["error"]["error_code"].ToString());
+                LastError.ErrorMessage = answer["error"]["error_msg"].ToString();
                 return;
             }
 
