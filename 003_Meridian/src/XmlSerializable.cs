@@ -20,15 +20,15 @@ namespace Meridian
 			}
 
 			// FileMode.Create truncates any existing file at this path.
-			FileStream FileStream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
+			FileStream fileStream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
 			try
 			{
-				XmlSerializer XmlSerializer = new XmlSerializer(GetType());
-				XmlSerializer.Serialize(FileStream, this);
+				XmlSerializer xmlSerializer = new XmlSerializer(GetType());
+				xmlSerializer.Serialize(fileStream, this);
 			}
 			finally
 			{
-				FileStream.Close();
+				fileStream.Close();
 			}
 		}
 
@@ -36,23 +36,23 @@ namespace Meridian
 		{
 			if (File.Exists(path))
 			{
-				StreamReader StreamReader = null;
-				XmlTextReader XmlReader = null;
-				XmlSerializer XmlSerializer = null;
-				object Object = null;
+				StreamReader streamReader = null;
+				XmlTextReader xmlReader = null;
+				XmlSerializer xmlSerializer = null;
+				object result = null;
 
 				try
 				{
-					StreamReader = new StreamReader(path);
-					XmlReader = new XmlTextReader(StreamReader);
+					streamReader = new StreamReader(path);
+					xmlReader = new XmlTextReader(streamReader);
 					// Stops the reader from fetching external DTDs or entities referenced by the
 					// settings file.
-					XmlReader.XmlResolver = null;
-					XmlSerializer = new XmlSerializer(t);
+					xmlReader.XmlResolver = null;
+					xmlSerializer = new XmlSerializer(t);
 
 					// On any read or parse failure the error is logged and shown to the user, and
 					// null is returned.
-					Object = XmlSerializer.Deserialize(XmlReader);
+					result = xmlSerializer.Deserialize(xmlReader);
 				}
 				catch (System.Exception e)
 				{
@@ -61,17 +61,17 @@ namespace Meridian
 				}
 
 				// Readers are closed after the catch so they are released on failure too.
-				if (XmlReader != null)
+				if (xmlReader != null)
 				{
-					XmlReader.Close();
+					xmlReader.Close();
 				}
 
-				if (StreamReader != null)
+				if (streamReader != null)
 				{
-					StreamReader.Close();
+					streamReader.Close();
 				}
 
-				return Object;
+				return result;
 			}
 			else
 			{

@@ -287,7 +287,6 @@ namespace Meridian.Helpers
             var duplicated = new List<string>();
             foreach (var aid in aids)
             {
-                var i = aids.Count(x => x == aid);
                 if (aids.Count(x => x == aid) > 1)
                     duplicated.Add(aid);
             }
@@ -343,16 +342,16 @@ namespace Meridian.Helpers
                 return null;
             }
             var list = new List<MeridianRadio>();
-            var jObject = (JArray)JsonConvert.DeserializeObject(listString);
-            foreach (var stationList in jObject.Children())
+            var stations = (JArray)JsonConvert.DeserializeObject(listString);
+            foreach (var stationToken in stations.Children())
             {
-                if (stationList["hide_desktop"] != null) continue;
+                if (stationToken["hide_desktop"] != null) continue;
                 var station = new MeridianRadio();
-                station.Name = stationList["russName"].ToString();
-                station.LogoUrl = stationList["logo"].ToString();
-                station.StreamUrl = stationList["url"].ToString();
-                if (stationList["tags"] != null && !string.IsNullOrEmpty(stationList["tags"].ToString()))
-                    station.TracklistUrl = "http://web.playerservice.example/PHP/" + stationList["tags"];
+                station.Name = stationToken["russName"].ToString();
+                station.LogoUrl = stationToken["logo"].ToString();
+                station.StreamUrl = stationToken["url"].ToString();
+                if (stationToken["tags"] != null && !string.IsNullOrEmpty(stationToken["tags"].ToString()))
+                    station.TracklistUrl = "http://web.playerservice.example/PHP/" + stationToken["tags"];
                 list.Add(station);
             }
             return list;

@@ -22,10 +22,7 @@ namespace Meridian.Views
 				List<VkAudio> audios = App.Vkontakte.GetAudio( null, null, album.AlbumId, 0, 0, null );
 				if( audios != null ) {
 					foreach( VkAudio vkAudio in audios ) {
-						// Copied to a local so each queued lambda adds its own track; the foreach
-						// variable is shared across iterations in this language version.
-						VkAudio item = vkAudio;
-						Dispatcher.Invoke( new Action( () => AudioList.Items.Add( item ) ) );
+						Dispatcher.Invoke( new Action( () => AudioList.Items.Add( vkAudio ) ) );
 					}
 				}
 			} );

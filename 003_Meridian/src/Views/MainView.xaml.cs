@@ -1398,10 +1398,10 @@ namespace Meridian.Views
         {
             CurrentAudioHost.Visibility = Visibility.Visible;
             // A new CurrentAudioView is built each time. Closing it clears the host.
-            var currentAudio = new CurrentAudioView();
-            currentAudio.Close += CurrentAudioViewClosed;
-            currentAudio.Search += CurrentAudioViewSearch;
-            CurrentAudioHost.Children.Add(currentAudio);
+            var currentAudioView = new CurrentAudioView();
+            currentAudioView.Close += CurrentAudioViewClosed;
+            currentAudioView.Search += CurrentAudioViewSearch;
+            CurrentAudioHost.Children.Add(currentAudioView);
             ArtistArtGrid.Visibility = Visibility.Collapsed;
         }
 
@@ -1458,16 +1458,16 @@ namespace Meridian.Views
             App.ViewModel.SaveAlbum();
         }
 
-        private void SimiarArtistListSelectionChanged(object sender, SelectionChangedEventArgs e)
+        private void SimilarArtistListSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (SimiarArtistList.SelectedIndex == -1) return;
-            SearchBox.Text = ((LastFmArtist) SimiarArtistList.SelectedItem).Name;
+            if (SimilarArtistList.SelectedIndex == -1) return;
+            SearchBox.Text = ((LastFmArtist) SimilarArtistList.SelectedItem).Name;
             MainTabControl.SelectedIndex = 1;
             SearchOptionBox.SelectedIndex = 0;
             Search();
             // The selection is cleared after use so that choosing the same artist again fires
             // SelectionChanged.
-            SimiarArtistList.SelectedIndex = -1;
+            SimilarArtistList.SelectedIndex = -1;
         }
 
         private void ArtistAlbumsListSelectionChanged(object sender, SelectionChangedEventArgs e)
