@@ -5,7 +5,8 @@ using Xunit;
 namespace Meridian.Tests
 {
     /// <summary>
-    /// Echonest job 16 and the rules it rests on, through the library against the stand-in.
+    /// Echonest artist search, suggestions and playlists, and the rules they rest on, through the
+    /// library against the stand-in.
     /// </summary>
     [Collection("StandIn")]
     public class EchonestTests
@@ -23,7 +24,7 @@ namespace Meridian.Tests
         }
 
         [Fact]
-        public void Job16SearchSuggestAndPlaylists()
+        public void SearchSuggestAndPlaylists()
         {
             var echonest = new Echonest("YOUR_ECHONEST_API_KEY");
 

@@ -8,7 +8,8 @@ using Xunit;
 namespace Meridian.Tests
 {
     /// <summary>
-    /// Last.fm jobs 11-15 and the rules they rest on, through the library against the stand-in.
+    /// Last.fm sign-in, catalogue, tags and scrobbling, and the rules they rest on, through the
+    /// library against the stand-in.
     /// </summary>
     [Collection("StandIn")]
     public class LastFmTests
@@ -38,7 +39,7 @@ namespace Meridian.Tests
         }
 
         [Fact]
-        public void Job11SignInGivesASessionForTheApprovedToken()
+        public void SignInGivesASessionForTheApprovedToken()
         {
             var lastFm = new LastFm(Key, Secret);
 
@@ -50,7 +51,7 @@ namespace Meridian.Tests
         }
 
         [Fact]
-        public void Job12ArtistsComeFromTheCatalogue()
+        public void ArtistsComeFromTheCatalogue()
         {
             var lastFm = new LastFm(Key, Secret);
             var aurora = fixture.MusicArtist("Aurora Fields");
@@ -80,7 +81,7 @@ namespace Meridian.Tests
         }
 
         [Fact]
-        public void Job13AlbumsAndTracks()
+        public void AlbumsAndTracks()
         {
             var lastFm = new LastFm(Key, Secret);
 
@@ -99,7 +100,7 @@ namespace Meridian.Tests
         }
 
         [Fact]
-        public void Job14TagsListTheirArtistsAlbumsAndTracks()
+        public void TagsListTheirArtistsAlbumsAndTracks()
         {
             var lastFm = new LastFm(Key, Secret);
 
@@ -112,7 +113,7 @@ namespace Meridian.Tests
         }
 
         [Fact]
-        public void Job15NowPlayingAndScrobbleReachTheSessionsUser()
+        public void NowPlayingAndScrobbleReachTheSessionsUser()
         {
             var lastFm = SignIn(new LastFm(Key, Secret));
             var scrobbles = State["scrobbles"].Count();

@@ -8,7 +8,7 @@ using Xunit;
 namespace Meridian.Tests
 {
     /// <summary>
-    /// The VK library's rules and error paths that the jobs rest on, against the stand-in.
+    /// The VK library's rules and error paths that the player's calls rest on, against the stand-in.
     /// </summary>
     [Collection("StandIn")]
     public class VkRuleTests

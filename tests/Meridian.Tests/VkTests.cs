@@ -9,8 +9,8 @@ using Xunit;
 namespace Meridian.Tests
 {
     /// <summary>
-    /// The VK jobs, through the library as the player calls it, against the stand-in. User 1 (app
-    /// YOUR_VK_APP_ID) only reads and posts on friends' walls; user 2 (app 4100) makes the changes.
+    /// The VK calls the player makes, through the library as it calls them, against the stand-in.
+    /// User 1 (app YOUR_VK_APP_ID) only reads and posts on friends' walls; user 2 (app 4100) makes the changes.
     /// </summary>
     [Collection("StandIn")]
     public class VkTests

@@ -6,7 +6,7 @@ using ZuneWebApi;
 namespace Meridian.Tests
 {
     /// <summary>
-    /// Zune job 17 through the library against the stand-in.
+    /// Zune artist search, info and images through the library against the stand-in.
     /// </summary>
     [Collection("StandIn")]
     public class ZuneTests
@@ -19,7 +19,7 @@ namespace Meridian.Tests
         }
 
         [Fact]
-        public void Job17SearchInfoAndTheBackgroundImage()
+        public void SearchInfoAndTheBackgroundImage()
         {
             var zune = new Zune();
             var data = fixture.MusicArtist("Aurora Fields")["zune"];
